@@ -11,7 +11,8 @@ namespace SennaRelicCannon
         static bool Prefix(ItemIndex itemIndex, ref ItemIndex __result)
         {
             // Without a loaded item, the original lookup always runs.
-            if (Plugin.Item && Rules.ProtectCannon((int)itemIndex, (int)Plugin.Item.itemIndex))
+            // The lookup has no inventory, so the cannon is protected for every holder.
+            if (Plugin.Item && Rules.ProtectCannon(true, (int)itemIndex, (int)Plugin.Item.itemIndex))
             {
                 __result = ItemIndex.None;
                 // Returning false skips the game's lookup, so callers receive ItemIndex.None.

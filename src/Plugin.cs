@@ -28,6 +28,32 @@ namespace SennaRelicCannon
         public const string Guid = "ua.senna.reliccannon", Version = "1.13.1"; internal static ItemDef Item; internal static BuffDef Souls, Veil, Haste, Slow, MistSpeed;
         internal static GameObject HeldPrefab, BeamPrefab, SoulPrefab; internal static ManualLogSource Log; private Harmony harmony; private static bool itemReady, survivorInitialized;
         /// <summary>
+        /// Registers the item, buffs, effects, languages, messages, patches and handlers, then the
+        /// survivor. A failure is logged, and RegisterSurvivor then reports it.
+        /// </summary>
+        private void Awake()
+        {
+            Log = Logger;
+            try
+            {
+                Item = ScriptableObject.CreateInstance<ItemDef>();
+                Item.name = "SennaRelicCannon"; Item.nameToken = "SENNA_CANNON_NAME"; Item.pickupToken = "SENNA_CANNON_PICKUP";
+                Item.descriptionToken = "SENNA_CANNON_DESC"; Item.loreToken = "SENNA_CANNON_LORE"; Item.deprecatedTier = ItemTier.Tier3;
+                Item.pickupIconSprite = Assets.Icon(); Item.pickupModelPrefab = Assets.Pickup(HeldPrefab = Assets.OriginalCannon());
+                ItemAPI.Add(new CustomItem(Item, new ItemDisplayRuleDict()));
+                Souls = Buff("SennaSouls", Assets.Icon("Souls.png"), true, false, false); Veil = Buff("SennaVeil", Assets.Icon("Veil.png"), false, false, false);
+                Haste = Buff("SennaHaste", Assets.Icon(), false, false, false); Slow = Buff("SennaSlow", Assets.Icon("W.png"), false, true, false);
+                MistSpeed = Buff("SennaMistSpeed", Assets.Icon("Mist.png"), false, false, false);
+                BeamPrefab = Assets.Effect("SennaRelicBeam", false); SoulPrefab = Assets.Effect("SennaRelicSoul", true);
+                Localization.Register(); SennaNetwork.Initialize(this);
+                harmony = new Harmony(Guid); harmony.PatchAll(typeof(Plugin).Assembly);
+                GlobalEventManager.onServerDamageDealt += OnDamage; GlobalEventManager.onCharacterDeathServer += OnDeath;
+                itemReady = true;
+            }
+            catch (Exception e) { Log.LogError("Senna item plugin failed to initialize: " + e); }
+            RegisterSurvivor(Config);
+        }
+        /// <summary>
         /// Safe to call more than once. It throws if the item failed to register, or if item
         /// catalogs are already available, since survivor content must be added during startup.
         /// </summary>
@@ -69,6 +95,6 @@ namespace SennaRelicCannon
         /// <summary>
         /// Unsubscribes the same static handlers so that a destroyed plugin stops receiving events.
         /// </summary>
-        private void OnDestroy() { GlobalEventManager.onServerDamageDealt -= OnDamage; GlobalEventManager.onCharacterDeathServer -= OnDeath; harmony?.UnpatchSelf(); SennaAudio.Dispose(); }
+        private void OnDestroy() { GlobalEventManager.onServerDamageDealt -= OnDamage; GlobalEventManager.onCharacterDeathServer -= OnDeath; harmony?.UnpatchAll(Guid); SennaAudio.Dispose(); }
     }
 }

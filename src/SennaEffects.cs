@@ -76,12 +76,12 @@ namespace SennaRelicCannon
             material.renderQueue = 3100;
             return material;
         }
-        internal static void Emit(CharacterBody body, string kind, Vector3 start, Vector3 end, float width, CharacterBody follow = null)
+        internal static void Emit(CharacterBody body, string kind, Vector3 start, Vector3 end, float width = 1f, CharacterBody color = null)
         {
             // Only the server emits. The skin always comes from the caster, even when the effect
             // follows another body.
             if (!NetworkServer.active) return;
-            SennaNetwork.SendEffect(Skin(body), kind, follow ? follow : body, start, end, width);
+            SennaNetwork.SendEffect(Skin(body), kind, color ? color : body, start, end, width);
         }
 
         internal static void Local(string skin, string kind, GameObject owner, Vector3 start, Vector3 end, float width)

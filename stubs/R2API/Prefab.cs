@@ -1,0 +1,38 @@
+// Stand-in for R2API's PrefabAPI: clones kept as prefabs (inactive, out of the scene) and network prefab registration.
+using System;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace R2API
+{
+    public static class PrefabAPI
+    {
+        private static GameObject holder;
+
+        /// <summary>
+        /// Clones <paramref name="g"/> under a kept inactive holder, so the clone's components do not wake: it is a
+        /// prefab to instantiate from. With registerNetwork, a clone that has a NetworkIdentity is registered.
+        /// </summary>
+        public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
+        {
+            if (!g) throw new ArgumentNullException(nameof(g));
+            if (!holder)
+            {
+                holder = new GameObject("PrefabAPI clone holder");
+                holder.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(holder);
+            }
+            GameObject clone = UnityEngine.Object.Instantiate(g, holder.transform);
+            clone.name = nameToSet;
+            if (registerNetwork && clone.GetComponent<NetworkIdentity>()) RegisterNetworkPrefab(clone);
+            return clone;
+        }
+
+        /// <summary>A network prefab must carry a NetworkIdentity; its instances get their netId when they wake.</summary>
+        public static void RegisterNetworkPrefab(GameObject g)
+        {
+            if (!g) throw new ArgumentNullException(nameof(g));
+            if (!g.GetComponent<NetworkIdentity>()) throw new ArgumentException("Network prefab " + g.name + " has no NetworkIdentity");
+        }
+    }
+}
