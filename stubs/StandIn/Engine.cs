@@ -62,7 +62,7 @@ namespace StandIn
         }
 
         // ---------------- registries ----------------
-        private static readonly HashSet<GameObject> objects = new HashSet<GameObject>();
+        private static readonly HashSet<GameObject> objects = new HashSet<GameObject>(ReferenceEqualityComparer.Instance);
         internal static readonly List<Collider> colliders = new List<Collider>();
         private static readonly List<Component> scripts = new List<Component>(), pendingStart = new List<Component>();
         private static Component[] fixedScripts, updateScripts, lateScripts;

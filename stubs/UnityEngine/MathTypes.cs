@@ -120,11 +120,10 @@ namespace UnityEngine
         public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
     }
 
-    /// <summary>Unity's static random source; InitState reseeds it.</summary>
+    /// <summary>Unity's static random source.</summary>
     public static class Random
     {
-        private static System.Random source = new System.Random();
-        public static void InitState(int seed) => source = new System.Random(seed);
+        private static readonly System.Random source = new System.Random();
         public static float value => (float)source.NextDouble();
         /// <summary>Float range, both ends inclusive.</summary>
         public static float Range(float min, float max) => min + (float)source.NextDouble() * (max - min);

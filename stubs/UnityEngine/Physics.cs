@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine): colliders, Rigidbody (data) and Physics ray/sphere casts against the active colliders.
+// Stand-in for Unity (UnityEngine): colliders, Rigidbody (data) and Physics raycasts against the active colliders.
 using System;
 using System.Collections.Generic;
 using StandIn;
