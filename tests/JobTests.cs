@@ -160,7 +160,7 @@ namespace SennaRelicCannon.Tests
             Assert.True(senna.skillLocator.utility.ExecuteIfReady());
             Engine.Step(0.1f);
             Vector3 velocity = senna.characterMotor.velocity;
-            Assert.InRange(new Vector2(velocity.x, velocity.z).magnitude, Rules.DashSpeed(sprint) * 0.9f, Rules.DashSpeed(sprint) * 1.01f);
+            Assert.InRange(new Vector2(velocity.x, velocity.z).magnitude, sprint * 3.5f * 0.9f, sprint * 3.5f * 1.01f);
             Engine.Step(0.3f);
             Assert.True(ally.HasBuff(Plugin.Veil));
             Assert.False(farAlly.HasBuff(Plugin.Veil));
@@ -172,7 +172,9 @@ namespace SennaRelicCannon.Tests
             float cooldown = controller.MistCooldown;
             controller.CastNative(3);
             Assert.Equal(cooldown, controller.MistCooldown);
-            Engine.Step(8f);
+            Engine.Step(7f);
+            Assert.True(senna.HasBuff(Plugin.MistSpeed));
+            Engine.Step(1f);
             Assert.False(senna.HasBuff(Plugin.MistSpeed));
         }
 
@@ -284,6 +286,14 @@ namespace SennaRelicCannon.Tests
                 new SennaEffectMessage(senna.netId, 1, 1, Vector3.zero, Vector3.forward * 10f, 2f).Send(NetworkDestination.Clients);
                 Engine.Frame();
                 Assert.Equal("TrueDamage", Object.FindObjectsOfType<SennaVfx>().Single().skin);
+                var animation = senna.modelLocator.modelTransform.GetComponent<SennaAnimation>();
+                new SennaCastMessage(senna.netId, 9, false, 1f).Send(NetworkDestination.Clients);
+                new SennaCastMessage(senna.netId, 2, false, 30f).Send(NetworkDestination.Clients);
+                Engine.Frame();
+                Assert.DoesNotContain("base=W", animation.MotionStatus);
+                new SennaCastMessage(senna.netId, 2, false, 1f).Send(NetworkDestination.Clients);
+                Engine.Frame();
+                Assert.Contains("base=W", animation.MotionStatus);
             }
             finally { NetworkServer.active = true; }
         }
