@@ -9,10 +9,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
         public void LogInfo(object data) => Write("Info", data);
-        public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         public void LogDebug(object data) => Write("Debug", data);
-        public void LogMessage(object data) => Write("Message", data);
         // Console.Out is read at each call, so a redirected output (tests) gets the line.
         private void Write(string level, object data) => System.Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
     }

@@ -7,25 +7,21 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    /// <summary>Marks a plugin type: its unique GUID, display name and version.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
-    /// <summary>Declares a plugin the marked plugin depends on (kept as data only).</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
-    /// <summary>A plugin's component. Logger and Config are built in the constructor, so they are ready in Awake.</summary>
+    /// <summary>Logger and Config are built in the constructor, so they are ready in Awake.</summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
@@ -33,7 +29,7 @@ namespace BepInEx
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute");
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(info.GUID + ".cfg", false);
+            Config = new ConfigFile();
         }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }

@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill }
 
     /// <summary>A state type kept by name, so it survives cloning like the game's serialized field.</summary>
     [Serializable]
@@ -17,8 +17,6 @@ namespace EntityStates
         [SerializeField] private string _typeName;
 
         public SerializableEntityStateType(Type stateType) { _typeName = null; this.stateType = stateType; }
-
-        public string typeName => _typeName;
 
         public Type stateType
         {
@@ -47,7 +45,6 @@ namespace EntityStates
     {
         public EntityStateMachine outer;
         protected float fixedAge { get; set; }
-        protected float age { get; set; }
 
         private CharacterBody _characterBody;
         protected GameObject gameObject => outer ? outer.gameObject : null;
@@ -55,8 +52,6 @@ namespace EntityStates
         protected CharacterBody characterBody => _characterBody ? _characterBody : _characterBody = gameObject ? gameObject.GetComponent<CharacterBody>() : null;
         protected CharacterMotor characterMotor => characterBody ? characterBody.characterMotor : null;
         protected InputBankTest inputBank => characterBody ? characterBody.inputBank : null;
-        protected HealthComponent healthComponent => characterBody ? characterBody.healthComponent : null;
-        protected SkillLocator skillLocator => characterBody ? characterBody.skillLocator : null;
         protected CharacterDirection characterDirection => characterBody ? characterBody.characterDirection : null;
         /// <summary>True on the host (server, or an object without network identity).</summary>
         protected bool isAuthority => Util.HasEffectiveAuthority(gameObject);
@@ -64,7 +59,6 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }
-        public virtual void Update() { age += Time.deltaTime; }
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
@@ -82,24 +76,20 @@ namespace EntityStates
 
     public class BaseState : EntityState
     {
-        protected float damageStat, attackSpeedStat, critStat, moveSpeedStat;
+        protected float damageStat, attackSpeedStat, critStat;
 
         public override void OnEnter()
         {
             base.OnEnter();
             CharacterBody body = characterBody;
             if (!body) return;
-            damageStat = body.damage; attackSpeedStat = body.attackSpeed; critStat = body.crit; moveSpeedStat = body.moveSpeed;
+            damageStat = body.damage; attackSpeedStat = body.attackSpeed; critStat = body.crit;
         }
 
         protected bool RollCrit() => UnityEngine.Random.value * 100f < critStat;
     }
 
-    public class BaseSkillState : BaseState
-    {
-        /// <summary>The skill slot that activated this state (set by GenericSkill).</summary>
-        public GenericSkill activatorSkillSlot;
-    }
+    public class BaseSkillState : BaseState { }
 
     /// <summary>The body's main state: moves the motor from the input bank.</summary>
     public class GenericCharacterMain : BaseState

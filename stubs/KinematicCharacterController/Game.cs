@@ -3,13 +3,12 @@ using UnityEngine;
 
 namespace KinematicCharacterController
 {
-    /// <summary>Holds only the forced-unground window that RoR2.CharacterMotor reads.</summary>
     public class KinematicCharacterMotor : MonoBehaviour
     {
         /// <summary>Time.fixedTime until which the character may not snap to the ground.</summary>
         internal float mustUngroundUntil = -1f;
 
-        public void ForceUnground(float time = 0.1f)
+        public void ForceUnground(float time)
         {
             mustUngroundUntil = Mathf.Max(mustUngroundUntil, Time.fixedTime + time);
         }

@@ -5,10 +5,7 @@ using System.Threading;
 
 namespace NAudio.Wave
 {
-    /// <summary>
-    /// While playing, a background thread reads the provider every 20 ms, as many samples as real time has
-    /// consumed, and drops them. Playback stops when the provider returns nothing or throws.
-    /// </summary>
+    /// <summary>A background thread reads the provider every 20 ms; playback stops when it returns nothing or throws.</summary>
     public class WaveOutEvent : IDisposable
     {
         private readonly object gate = new object();

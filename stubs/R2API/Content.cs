@@ -30,22 +30,16 @@ namespace R2API
     }
 
     /// <summary>Item display rules per body model; the plugin gives none.</summary>
-    public class ItemDisplayRuleDict
-    {
-        public ItemDisplayRuleDict() { }
-    }
+    public class ItemDisplayRuleDict { }
 
-    /// <summary>An item with its display rules, as handed to ItemAPI.Add.</summary>
     public class CustomItem
     {
-        public CustomItem(ItemDef itemDef, ItemDisplayRuleDict itemDisplayRules) { ItemDef = itemDef; ItemDisplayRules = itemDisplayRules; }
+        public CustomItem(ItemDef itemDef, ItemDisplayRuleDict itemDisplayRules) { ItemDef = itemDef; }
         public ItemDef ItemDef;
-        public ItemDisplayRuleDict ItemDisplayRules;
     }
 
     public static class ItemAPI
     {
-        /// <summary>Registers the item's ItemDef with the item catalog.</summary>
         public static bool Add(CustomItem item)
         {
             if (item?.ItemDef == null) throw new ArgumentNullException(nameof(item));
@@ -56,7 +50,6 @@ namespace R2API
 
     public static class LanguageAPI
     {
-        /// <summary>Adds a token's text for one language to the game's language tables.</summary>
         public static void Add(string key, string value, string language) => Language.Register(language, key, value);
     }
 }

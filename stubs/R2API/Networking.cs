@@ -6,8 +6,7 @@ using UnityEngine.Networking;
 
 namespace R2API.Networking
 {
-    [Flags]
-    public enum NetworkDestination : byte { Clients = 1, Server = 2 }
+    public enum NetworkDestination : byte { Clients = 1 }
 
     public static class NetworkingAPI
     {
@@ -32,17 +31,13 @@ namespace R2API.Networking.Interfaces
 
     public static class NetMessageExtensions
     {
-        /// <summary>
-        /// Sends a registered message: it is serialized, read back into a new instance and handed to OnReceived,
-        /// once for Clients when a client is active (the host's own client) and once for Server when a server is.
-        /// </summary>
+        /// <summary>Serialized, read back into a new instance and handed to OnReceived, as the host's own client gets it.</summary>
         public static void Send(this INetMessage message, NetworkDestination destination)
         {
             if (message == null) throw new ArgumentNullException(nameof(message));
             if (!NetworkingAPI.messageTypes.TryGetValue(message.GetType(), out Func<INetMessage> create))
                 throw new InvalidOperationException("Message type " + message.GetType().FullName + " is not registered with NetworkingAPI");
-            if ((destination & NetworkDestination.Clients) != 0 && NetworkClient.active) Deliver(message, create);
-            if ((destination & NetworkDestination.Server) != 0 && NetworkServer.active) Deliver(message, create);
+            if (destination == NetworkDestination.Clients && NetworkClient.active) Deliver(message, create);
         }
 
         private static void Deliver(INetMessage message, Func<INetMessage> create)

@@ -9,10 +9,7 @@ namespace R2API
     {
         private static GameObject holder;
 
-        /// <summary>
-        /// Clones <paramref name="g"/> under a kept inactive holder, so the clone's components do not wake: it is a
-        /// prefab to instantiate from. With registerNetwork, a clone that has a NetworkIdentity is registered.
-        /// </summary>
+        /// <summary>The clone sits under a kept inactive holder, so its components do not wake: it is a prefab.</summary>
         public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
         {
             if (!g) throw new ArgumentNullException(nameof(g));
@@ -28,7 +25,6 @@ namespace R2API
             return clone;
         }
 
-        /// <summary>A network prefab must carry a NetworkIdentity; its instances get their netId when they wake.</summary>
         public static void RegisterNetworkPrefab(GameObject g)
         {
             if (!g) throw new ArgumentNullException(nameof(g));

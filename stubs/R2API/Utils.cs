@@ -3,7 +3,6 @@ using System;
 
 namespace R2API.Utils
 {
-    /// <summary>Declares the plugin's network compatibility; the stand-in has no lobby to check it.</summary>
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public sealed class NetworkCompatibility : Attribute { }
 }

@@ -12,7 +12,7 @@ namespace RoR2
 
     public enum TeamIndex { None = -1, Neutral = 0, Player = 1, Monster = 2 }
 
-    public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
+    public enum VisibilityLevel { Cloaked = 1, Revealed, Visible }
 
     public class TeamComponent : MonoBehaviour
     {
@@ -35,8 +35,7 @@ namespace RoR2
         public Texture portraitIcon;
         public Color bodyColor = Color.white;
         public float baseMaxHealth = 100f, levelMaxHealth, baseDamage = 12f, levelDamage, baseRegen, levelRegen,
-            baseCrit = 1f, levelCrit, baseMoveSpeed = 7f, levelMoveSpeed, baseAttackSpeed = 1f, levelAttackSpeed,
-            baseJumpPower = 15f, levelJumpPower;
+            baseCrit = 1f, levelCrit, baseMoveSpeed = 7f, baseAttackSpeed = 1f, baseJumpPower = 15f;
         public bool autoCalculateLevelStats, rootMotionInMainState;
         public Transform aimOriginTransform, coreTransform;
         public BodyIndex bodyIndex = BodyIndex.None;
@@ -44,7 +43,6 @@ namespace RoR2
         public uint skinIndex;
         public float level = 1f;
         public float radius = 1f;
-        /// <summary>Elite status of this body (read by DamageReport.victimIsElite).</summary>
         public bool isElite;
 
         private HealthComponent _healthComponent; private CharacterMotor _characterMotor; private InputBankTest _inputBank;
@@ -59,7 +57,6 @@ namespace RoR2
         public ModelLocator modelLocator => _modelLocator ? _modelLocator : _modelLocator = GetComponent<ModelLocator>();
         public CharacterDirection characterDirection => _characterDirection ? _characterDirection : _characterDirection = GetComponent<CharacterDirection>();
 
-        /// <summary>Set by CharacterMaster when it spawns this body.</summary>
         public CharacterMaster master { get; internal set; }
         public Inventory inventory => master ? master.inventory : GetComponent<Inventory>();
         public bool isBoss => master && master.isBoss;
@@ -67,7 +64,6 @@ namespace RoR2
 
         // Stats computed by RecalculateStats (setters are public: the plugin binds them).
         public float maxHealth { get; set; }
-        public float regen { get; set; }
         public float damage { get; set; }
         public float crit { get; set; }
         public float attackSpeed { get; set; }
@@ -79,7 +75,6 @@ namespace RoR2
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position + Vector3.up;
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
 
-        private float aimTimer;
         private bool statsSprinting;
         private readonly Dictionary<BuffIndex, int> buffs = new Dictionary<BuffIndex, int>();
         private sealed class TimedBuff { internal BuffIndex index; internal float timer; }
@@ -97,7 +92,6 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            aimTimer = Mathf.Max(0f, aimTimer - Time.fixedDeltaTime);
             bool changed = false;
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
             {
@@ -119,12 +113,11 @@ namespace RoR2
             float levels = level - 1f;
             float oldMax = maxHealth;
             maxHealth = baseMaxHealth + levelMaxHealth * levels;
-            regen = baseRegen + levelRegen * levels;
             damage = baseDamage + levelDamage * levels;
             crit = baseCrit + levelCrit * levels;
-            attackSpeed = baseAttackSpeed + levelAttackSpeed * levels;
-            jumpPower = baseJumpPower + levelJumpPower * levels;
-            moveSpeed = (baseMoveSpeed + levelMoveSpeed * levels) * (isSprinting ? 1.45f : 1f);
+            attackSpeed = baseAttackSpeed;
+            jumpPower = baseJumpPower;
+            moveSpeed = baseMoveSpeed * (isSprinting ? 1.45f : 1f);
             if (HasBuff(RoR2Content.Buffs.Entangle)) moveSpeed = 0f;
             hasCloakBuff = HasBuff(RoR2Content.Buffs.Cloak);
             statsSprinting = isSprinting;
@@ -146,12 +139,11 @@ namespace RoR2
             return hasCloakBuff && (theirs != mine || mine == TeamIndex.None) ? VisibilityLevel.Cloaked : VisibilityLevel.Visible;
         }
 
-        public void SetAimTimer(float duration) { aimTimer = duration; }
+        public void SetAimTimer(float duration) { }
 
         // Buffs
         public int GetBuffCount(BuffIndex buffIndex) => buffs.TryGetValue(buffIndex, out int count) ? count : 0;
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
-        public bool HasBuff(BuffIndex buffIndex) => GetBuffCount(buffIndex) > 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void SetBuffCount(BuffIndex buffIndex, int count)
@@ -159,18 +151,6 @@ namespace RoR2
             if (buffIndex == BuffIndex.None) return;
             buffs[buffIndex] = Math.Max(0, count);
             RecalculateStats();
-        }
-
-        public void AddBuff(BuffDef buffDef)
-        {
-            if (!buffDef || buffDef.buffIndex == BuffIndex.None) return;
-            SetBuffCount(buffDef.buffIndex, buffDef.canStack ? GetBuffCount(buffDef) + 1 : 1);
-        }
-
-        public void RemoveBuff(BuffDef buffDef)
-        {
-            if (!buffDef || buffDef.buffIndex == BuffIndex.None) return;
-            SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) - 1);
         }
 
         /// <summary>A stacking buff gains a stack with its own timer; a non-stacking one is refreshed.</summary>
@@ -248,7 +228,7 @@ namespace RoR2
         }
 
         /// <summary>Returns the amount actually healed (capped at full health).</summary>
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
+        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen)
         {
             if (!alive || amount <= 0f) return 0f;
             float healed = Mathf.Max(0f, Mathf.Min(amount, fullHealth - health));
@@ -278,7 +258,6 @@ namespace RoR2
 
         public CharacterBody GetBody() => bodyInstance ? bodyInstance : null;
 
-        /// <summary>Instantiates bodyPrefab (active), links it to this master and its team, and returns it.</summary>
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             if (!bodyPrefab) throw new InvalidOperationException("CharacterMaster " + name + " has no bodyPrefab");
@@ -294,7 +273,6 @@ namespace RoR2
             return body;
         }
 
-        /// <summary>Destroys the current body (if any) and spawns a new one.</summary>
         public CharacterBody Respawn(Vector3 position, Quaternion rotation)
         {
             if (bodyInstance) Destroy(bodyInstance.gameObject);

@@ -6,8 +6,6 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum SurvivorIndex { None = -1 }
-
     public class ResourceAvailability
     {
         public bool available { get; private set; }
@@ -33,12 +31,9 @@ namespace RoR2
     {
         private static readonly List<ItemDef> defs = new List<ItemDef>();
         public static readonly ResourceAvailability availability = new ResourceAvailability();
-        public static ReadOnlyCollection<ItemDef> allItemDefs { get; } = defs.AsReadOnly();
-        public static int itemCount => defs.Count;
 
         public static void Register(ItemDef itemDef) => CatalogRules.Add(defs, itemDef, nameof(ItemCatalog));
         public static ItemDef GetItemDef(ItemIndex itemIndex) => (int)itemIndex >= 0 && (int)itemIndex < defs.Count && defs[(int)itemIndex].itemIndex == itemIndex ? defs[(int)itemIndex] : null;
-        public static ItemIndex FindItemIndex(string name) => defs.Find(d => d.name == name) is ItemDef d ? d.itemIndex : ItemIndex.None;
 
         internal static void SetIndices() { for (int i = 0; i < defs.Count; i++) defs[i].itemIndex = (ItemIndex)i; availability.MakeAvailable(); }
     }
@@ -47,10 +42,8 @@ namespace RoR2
     {
         private static readonly List<BuffDef> defs = new List<BuffDef>();
         public static ReadOnlyCollection<BuffDef> buffDefs { get; } = defs.AsReadOnly();
-        public static int buffCount => defs.Count;
 
         public static void Register(BuffDef buffDef) => CatalogRules.Add(defs, buffDef, nameof(BuffCatalog));
-        public static BuffDef GetBuffDef(BuffIndex buffIndex) => (int)buffIndex >= 0 && (int)buffIndex < defs.Count && defs[(int)buffIndex].buffIndex == buffIndex ? defs[(int)buffIndex] : null;
 
         internal static void SetIndices() { for (int i = 0; i < defs.Count; i++) defs[i].buffIndex = (BuffIndex)i; }
     }
@@ -58,7 +51,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         private static readonly List<GameObject> prefabs = new List<GameObject>();
-        public static ReadOnlyCollection<GameObject> allBodyPrefabs { get; } = prefabs.AsReadOnly();
 
         public static void Register(GameObject bodyPrefab) => CatalogRules.Add(prefabs, bodyPrefab, nameof(BodyCatalog));
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => (int)bodyIndex >= 0 && (int)bodyIndex < prefabs.Count ? prefabs[(int)bodyIndex] : null;
@@ -81,13 +73,8 @@ namespace RoR2
     public static class MasterCatalog
     {
         private static readonly List<GameObject> prefabs = new List<GameObject>();
-        private static readonly List<CharacterMaster> masters = new List<CharacterMaster>();
-        public static ReadOnlyCollection<CharacterMaster> allMasters { get; } = masters.AsReadOnly();
 
-        public static void Register(GameObject masterPrefab)
-        {
-            if (CatalogRules.Add(prefabs, masterPrefab, nameof(MasterCatalog))) masters.Add(masterPrefab.GetComponent<CharacterMaster>());
-        }
+        public static void Register(GameObject masterPrefab) => CatalogRules.Add(prefabs, masterPrefab, nameof(MasterCatalog));
         public static GameObject FindMasterPrefab(string name) => prefabs.Find(p => p && p.name == name);
     }
 
@@ -100,8 +87,6 @@ namespace RoR2
         /// <summary>By cachedName (e.g. "SennaSurvivor"), then by the body prefab's name.</summary>
         public static SurvivorDef FindSurvivorDef(string name) =>
             defs.Find(d => d.cachedName == name) ?? defs.Find(d => d.bodyPrefab && d.bodyPrefab.name == name);
-
-        internal static void SetIndices() { for (int i = 0; i < defs.Count; i++) defs[i].survivorIndex = (SurvivorIndex)i; }
     }
 
     public static class SkillCatalog
@@ -109,36 +94,26 @@ namespace RoR2
         private static readonly List<Skills.SkillDef> defs = new List<Skills.SkillDef>();
         private static readonly List<Skills.SkillFamily> families = new List<Skills.SkillFamily>();
         public static ReadOnlyCollection<Skills.SkillDef> allSkillDefs { get; } = defs.AsReadOnly();
-        public static ReadOnlyCollection<Skills.SkillFamily> allSkillFamilies { get; } = families.AsReadOnly();
 
         public static void Register(Skills.SkillDef skillDef) => CatalogRules.Add(defs, skillDef, nameof(SkillCatalog));
         public static void RegisterFamily(Skills.SkillFamily skillFamily) => CatalogRules.Add(families, skillFamily, nameof(SkillCatalog));
-
-        internal static void SetIndices()
-        {
-            for (int i = 0; i < defs.Count; i++) defs[i].skillIndex = i;
-            for (int i = 0; i < families.Count; i++) families[i].catalogIndex = i;
-        }
     }
 
     public static class EffectCatalog
     {
         private static readonly List<GameObject> prefabs = new List<GameObject>();
-        public static ReadOnlyCollection<GameObject> allEffects { get; } = prefabs.AsReadOnly();
         public static void Register(GameObject effectPrefab) => CatalogRules.Add(prefabs, effectPrefab, nameof(EffectCatalog));
     }
 
     public static class ProjectileCatalog
     {
         private static readonly List<GameObject> prefabs = new List<GameObject>();
-        public static ReadOnlyCollection<GameObject> allProjectiles { get; } = prefabs.AsReadOnly();
         public static void Register(GameObject projectilePrefab) => CatalogRules.Add(prefabs, projectilePrefab, nameof(ProjectileCatalog));
     }
 
     public static class EntityStateCatalog
     {
         private static readonly List<Type> types = new List<Type>();
-        public static ReadOnlyCollection<Type> allStateTypes { get; } = types.AsReadOnly();
 
         public static void Register(Type stateType)
         {
@@ -147,7 +122,6 @@ namespace RoR2
             CatalogRules.Add(types, stateType, nameof(EntityStateCatalog));
         }
 
-        /// <summary>A new state of the serialized type, or null when the type is unset.</summary>
         public static EntityStates.EntityState InstantiateState(EntityStates.SerializableEntityStateType stateType)
         {
             Type type = stateType.stateType;
@@ -162,17 +136,13 @@ namespace RoR2
         public string displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public SurvivorIndex survivorIndex = SurvivorIndex.None;
     }
 
     public static class ViewablesCatalog
     {
         public class Node
         {
-            public readonly string name;
-            public readonly bool isFolder;
-            public readonly Node parent;
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; this.parent = parent; }
+            public Node(string name, bool isFolder, Node parent) { }
         }
     }
 
@@ -200,8 +170,6 @@ namespace RoR2.ContentManagement
             ItemCatalog.SetIndices();
             BuffCatalog.SetIndices();
             BodyCatalog.SetIndices();
-            SurvivorCatalog.SetIndices();
-            SkillCatalog.SetIndices();
             CatalogRules.available = true;
         }
     }

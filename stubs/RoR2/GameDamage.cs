@@ -7,9 +7,9 @@ using UnityEngine;
 namespace RoR2
 {
     [Flags]
-    public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2, BypassBlock = 4 }
+    public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2 }
 
-    public enum DamageColorIndex { Default, Bleed, Heal, Item }
+    public enum DamageColorIndex { Default, Bleed }
 
     public struct ProcChainMask { }
 
@@ -18,34 +18,29 @@ namespace RoR2
         public GameObject attacker, inflictor;
         public float damage;
         public bool crit;
-        public Vector3 position, force;
+        public Vector3 position;
         public float procCoefficient = 1f;
         public DamageType damageType = DamageType.Generic;
         public DamageColorIndex damageColorIndex = DamageColorIndex.Default;
-        public ProcChainMask procChainMask;
         public bool rejected;
     }
 
     public class DamageReport
     {
         public readonly DamageInfo damageInfo;
-        public readonly GameObject attacker;
         public readonly CharacterBody attackerBody, victimBody;
-        public readonly CharacterMaster attackerMaster, victimMaster;
         public readonly HealthComponent victim;
         public readonly float damageDealt;
-        public readonly TeamIndex attackerTeamIndex, victimTeamIndex;
+        public readonly TeamIndex victimTeamIndex;
         public readonly bool isFriendlyFire, victimIsBoss, victimIsElite;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
             this.damageInfo = damageInfo; this.victim = victim; this.damageDealt = damageDealt;
-            attacker = damageInfo.attacker;
+            GameObject attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
-            attackerTeamIndex = TeamComponent.Of(attacker);
+            TeamIndex attackerTeamIndex = TeamComponent.Of(attacker);
             victimTeamIndex = victim ? TeamComponent.Of(victim.gameObject) : TeamIndex.None;
             isFriendlyFire = attacker && attackerTeamIndex != TeamIndex.None && attackerTeamIndex == victimTeamIndex;
             victimIsBoss = victimBody && victimBody.isBoss;
@@ -124,47 +119,31 @@ namespace RoR2
         public float maxDistance = 200f, radius, damage = 1f, procCoefficient = 1f, minSpread, maxSpread, force;
         public bool isCrit;
         public uint bulletCount = 1;
-        public DamageType damageType = DamageType.Generic;
-        public DamageColorIndex damageColorIndex = DamageColorIndex.Default;
 
-        /// <summary>One Fire call's shape: where the bullets start, where they aim and how they spread.</summary>
+        /// <summary>The plugin fires single bullets without spread, so the stand-in fires one straight bullet.</summary>
         public struct FireArgs
         {
             public Vector3 origin, aimVector;
-            public uint bulletCount;
-            public float minSpread, maxSpread;
         }
 
         public void Fire()
         {
-            Fire(new FireArgs { origin = origin, aimVector = aimVector, bulletCount = bulletCount, minSpread = minSpread, maxSpread = maxSpread });
+            Fire(new FireArgs { origin = origin, aimVector = aimVector });
         }
 
         /// <summary>The one firing path: range, radius and damage are read from the fields at this point.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Fire(FireArgs args)
         {
-            Vector3 aim = args.aimVector.sqrMagnitude > 1e-8f ? args.aimVector.normalized : Vector3.forward;
-            for (uint i = 0; i < Math.Max(1u, args.bulletCount); i++)
-            {
-                Vector3 direction = aim;
-                if (args.maxSpread > 0f)
+            Vector3 direction = args.aimVector.sqrMagnitude > 1e-8f ? args.aimVector.normalized : Vector3.forward;
+            if (!HitSearch.Find(args.origin, direction, maxDistance, radius, owner, null, out HitSearch.Hit hit)) return;
+            if (hit.hurtBox)
+                hit.hurtBox.healthComponent.TakeDamage(new DamageInfo
                 {
-                    float angle = UnityEngine.Random.Range(args.minSpread, args.maxSpread);
-                    Vector3 side = Vector3.Cross(aim, Mathf.Abs(aim.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-                    side = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), aim) * side;
-                    direction = Quaternion.AngleAxis(angle, side) * aim;
-                }
-                if (!HitSearch.Find(args.origin, direction, maxDistance, radius, owner, null, out HitSearch.Hit hit)) continue;
-                if (hit.hurtBox)
-                    hit.hurtBox.healthComponent.TakeDamage(new DamageInfo
-                    {
-                        attacker = owner, inflictor = weapon, damage = damage, crit = isCrit, position = hit.point,
-                        force = direction * force, procCoefficient = procCoefficient, damageType = damageType, damageColorIndex = damageColorIndex
-                    });
-                if (hitEffectPrefab)
-                    EffectManager.SpawnEffect(hitEffectPrefab, new EffectData { origin = hit.point, rotation = Util.QuaternionSafeLookRotation(hit.normal) }, true);
-            }
+                    attacker = owner, inflictor = weapon, damage = damage, crit = isCrit, position = hit.point, procCoefficient = procCoefficient
+                });
+            if (hitEffectPrefab)
+                EffectManager.SpawnEffect(hitEffectPrefab, new EffectData { origin = hit.point, rotation = Util.QuaternionSafeLookRotation(hit.normal) }, true);
         }
     }
 }

@@ -9,7 +9,6 @@ namespace RoR2
         public Vector3 origin, start;
         public float scale = 1f;
         public Quaternion rotation = Quaternion.identity;
-        public Color color = Color.white;
         private GameObject networkedObject;
         private NetworkInstanceId networkedObjectId;
 
@@ -37,8 +36,8 @@ namespace RoR2
 
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
+        public enum VFXPriority { Medium = 1, Always }
+        public enum VFXIntensity { Low }
 
         public bool DoNotPool;
         public VFXPriority vfxPriority;
@@ -47,7 +46,7 @@ namespace RoR2
 
     public static class EffectManager
     {
-        /// <summary>Instantiates the effect at data.origin (no networking: transmit is ignored).</summary>
+        /// <summary>No networking: transmit is ignored.</summary>
         public static GameObject SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
             if (!effectPrefab || effectData == null) return null;

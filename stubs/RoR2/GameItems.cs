@@ -10,19 +10,14 @@ namespace RoR2
 
     public enum BuffIndex { None = -1 }
 
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss }
-
-    public enum ItemTag { Any, Damage, Healing, Utility, AIBlacklist, CannotSteal, CannotCopy, WorldUnique }
+    public enum ItemTier { Tier3 = 2 }
 
     public class ItemDef : ScriptableObject
     {
         public string nameToken, pickupToken, descriptionToken, loreToken;
-        public ItemTier deprecatedTier = ItemTier.NoTier;
-        public ItemTier tier { get => deprecatedTier; set => deprecatedTier = value; }
+        public ItemTier deprecatedTier;
         public Sprite pickupIconSprite;
         public GameObject pickupModelPrefab;
-        public ItemTag[] tags = Array.Empty<ItemTag>();
-        public bool canRemove = true, hidden;
         /// <summary>None until ContentManager.MakeAvailable gives the catalog index.</summary>
         public ItemIndex itemIndex = ItemIndex.None;
     }
@@ -36,7 +31,6 @@ namespace RoR2
         public BuffIndex buffIndex = BuffIndex.None;
     }
 
-    /// <summary>The game's own content that the stand-in uses.</summary>
     public class RoR2Content
     {
         public static class Buffs
@@ -85,12 +79,9 @@ namespace RoR2
             if (body) body.RecalculateStats();
         }
 
-        /// <summary>Turns stacks of one item into another.</summary>
         public struct ItemTransformation
         {
             public ItemIndex originalItemIndex, newItemIndex;
-            /// <summary>Stacks to transform at most; 0 or less means all of them.</summary>
-            public int maxToTransform;
 
             public struct CanTakeResult { public int takeCount; }
 
@@ -99,8 +90,7 @@ namespace RoR2
             {
                 result = default;
                 if (!inventory || originalItemIndex == ItemIndex.None || newItemIndex == ItemIndex.None) return false;
-                int have = inventory.GetItemCount(originalItemIndex);
-                result.takeCount = maxToTransform > 0 ? Math.Min(have, maxToTransform) : have;
+                result.takeCount = inventory.GetItemCount(originalItemIndex);
                 return result.takeCount > 0;
             }
 
@@ -119,40 +109,35 @@ namespace RoR2
         }
 
         /// <summary>One item the inventory holds, offered to a random transformation's filter.</summary>
-        public struct ItemTransformationCandidate { public ItemIndex itemIndex; public int stackCount; }
+        public struct ItemTransformationCandidate { public ItemIndex itemIndex; }
 
         public struct TryTransformRandomItemArgs
         {
             /// <summary>Returns the item a candidate becomes, or ItemIndex.None to skip it.</summary>
             public Func<ItemTransformationCandidate, ItemIndex> filter;
-            /// <summary>Stacks to transform at most; 0 or less means the whole stack.</summary>
-            public int maxToTransform;
         }
 
-        public struct TryTransformRandomItemsResult { public ItemIndex originalItemIndex, newItemIndex; public int transformedCount; }
+        public struct TryTransformRandomItemsResult { }
 
         /// <summary>Picks one held item the filter maps to another and transforms it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryTransformRandomItem(TryTransformRandomItemArgs args, out TryTransformRandomItemsResult result)
         {
-            result = new TryTransformRandomItemsResult { originalItemIndex = ItemIndex.None, newItemIndex = ItemIndex.None };
+            result = default;
             if (args.filter == null) return false;
             var candidates = new List<ItemTransformation>();
             foreach (ItemIndex item in itemAcquisitionOrder.ToArray())
             {
-                int count = GetItemCount(item);
-                if (count <= 0) continue;
-                ItemIndex target = args.filter(new ItemTransformationCandidate { itemIndex = item, stackCount = count });
-                if (target != ItemIndex.None) candidates.Add(new ItemTransformation { originalItemIndex = item, newItemIndex = target, maxToTransform = args.maxToTransform });
+                if (GetItemCount(item) <= 0) continue;
+                ItemIndex target = args.filter(new ItemTransformationCandidate { itemIndex = item });
+                if (target != ItemIndex.None) candidates.Add(new ItemTransformation { originalItemIndex = item, newItemIndex = target });
             }
             while (candidates.Count > 0)
             {
                 int pick = UnityEngine.Random.Range(0, candidates.Count);
                 ItemTransformation transformation = candidates[pick];
                 candidates.RemoveAt(pick);
-                if (!transformation.TryTransform(this, out int transformed)) continue;
-                result = new TryTransformRandomItemsResult { originalItemIndex = transformation.originalItemIndex, newItemIndex = transformation.newItemIndex, transformedCount = transformed };
-                return true;
+                if (transformation.TryTransform(this, out _)) return true;
             }
             return false;
         }
@@ -160,19 +145,11 @@ namespace RoR2
 
     public class ItemStealController : MonoBehaviour
     {
-        /// <summary>Where stolen items go (may be null: they are then only taken away).</summary>
-        public Inventory lendeeInventory;
-        private readonly List<StolenInventoryInfo> stolenInventoryInfos = new List<StolenInventoryInfo>();
-
         public class StolenInventoryInfo
         {
             public Inventory victimInventory;
-            public ItemStealController owner;
-            private readonly Dictionary<ItemIndex, int> stolen = new Dictionary<ItemIndex, int>();
 
-            public StolenInventoryInfo(ItemStealController owner, Inventory victimInventory) { this.owner = owner; this.victimInventory = victimInventory; }
-
-            public int GetStolenCount(ItemIndex itemIndex) => stolen.TryGetValue(itemIndex, out int count) ? count : 0;
+            public StolenInventoryInfo(Inventory victimInventory) { this.victimInventory = victimInventory; }
 
             /// <summary>Takes up to maxStackToSteal of the item from the victim; returns how many were taken.</summary>
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -181,21 +158,14 @@ namespace RoR2
                 if (!victimInventory || itemIndex == ItemIndex.None || maxStackToSteal <= 0) return 0;
                 int before = victimInventory.GetItemCount(itemIndex);
                 victimInventory.RemoveItem(itemIndex, Math.Min(before, maxStackToSteal));
-                int taken = before - victimInventory.GetItemCount(itemIndex);
-                if (taken <= 0) return 0;
-                stolen[itemIndex] = GetStolenCount(itemIndex) + taken;
-                if (owner && owner.lendeeInventory) owner.lendeeInventory.GiveItem(itemIndex, taken);
-                return taken;
+                return Math.Max(0, before - victimInventory.GetItemCount(itemIndex));
             }
         }
 
-        /// <summary>Steals an item from a victim inventory through its StolenInventoryInfo.</summary>
-        public int StealFrom(Inventory victim, ItemIndex itemIndex, int maxStackToSteal = int.MaxValue)
+        public int StealFrom(Inventory victim, ItemIndex itemIndex)
         {
             if (!victim) return 0;
-            StolenInventoryInfo info = stolenInventoryInfos.Find(i => i.victimInventory == victim);
-            if (info == null) stolenInventoryInfos.Add(info = new StolenInventoryInfo(this, victim));
-            return info.StealItem(itemIndex, maxStackToSteal, null);
+            return new StolenInventoryInfo(victim).StealItem(itemIndex, int.MaxValue, null);
         }
     }
 }

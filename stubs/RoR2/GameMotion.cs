@@ -4,11 +4,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    /// <summary>
-    /// Integrates velocity each fixed step: gravity in the air, horizontal velocity approaching
-    /// moveDirection * body.moveSpeed (fully on the ground, only with input in the air), and
-    /// snapping to colliders of the world layer under the feet (transform.position).
-    /// </summary>
+    /// <summary>Horizontal velocity approaches moveDirection * moveSpeed (in the air only with input); the feet snap to the world layer.</summary>
     public class CharacterMotor : MonoBehaviour
     {
         public const float gravity = -30f;
@@ -72,15 +68,10 @@ namespace RoR2
     public class InputBankTest : MonoBehaviour
     {
         public Vector3 moveVector;
-        private Vector3 _aimDirection;
         private CharacterBody _body;
 
-        /// <summary>Normalized; defaults to the body's forward.</summary>
-        public Vector3 aimDirection
-        {
-            get => _aimDirection.sqrMagnitude > 0f ? _aimDirection : transform.forward;
-            set => _aimDirection = value.sqrMagnitude > 0f ? value.normalized : Vector3.zero;
-        }
+        /// <summary>Nothing aims in the stand-in, so the aim is the body's forward.</summary>
+        public Vector3 aimDirection => transform.forward;
         public Vector3 aimOrigin => (_body ? _body : _body = GetComponent<CharacterBody>()) ? _body.aimOrigin : transform.position;
 
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);

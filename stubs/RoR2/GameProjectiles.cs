@@ -17,7 +17,6 @@ namespace RoR2.Projectile
     {
         public static readonly ProjectileManager instance = new ProjectileManager();
 
-        /// <summary>Instantiates the prefab at the position and rotation, with its owner and damage values.</summary>
         public GameObject FireProjectile(FireProjectileInfo fireProjectileInfo)
         {
             if (!fireProjectileInfo.projectilePrefab) return null;
@@ -25,7 +24,7 @@ namespace RoR2.Projectile
             ProjectileController controller = obj.GetComponent<ProjectileController>();
             if (controller) controller.owner = fireProjectileInfo.owner;
             ProjectileDamage damage = obj.GetComponent<ProjectileDamage>();
-            if (damage) { damage.damage = fireProjectileInfo.damage; damage.force = fireProjectileInfo.force; damage.crit = fireProjectileInfo.crit; }
+            if (damage) { damage.damage = fireProjectileInfo.damage; damage.crit = fireProjectileInfo.crit; }
             if (!obj.activeSelf) obj.SetActive(true);
             return obj;
         }
@@ -43,16 +42,14 @@ namespace RoR2.Projectile
 
     public class ProjectileDamage : MonoBehaviour
     {
-        public float damage, force;
+        public float damage;
         public bool crit;
-        public DamageType damageType = DamageType.Generic;
-        public DamageColorIndex damageColorIndex = DamageColorIndex.Default;
     }
 
     public struct ProjectileImpactInfo
     {
         public Collider collider;
-        public Vector3 estimatedPointOfImpact, estimatedImpactNormal;
+        public Vector3 estimatedPointOfImpact;
     }
 
     public interface IProjectileImpactBehavior
@@ -60,11 +57,7 @@ namespace RoR2.Projectile
         void OnProjectileImpact(ProjectileImpactInfo impactInfo);
     }
 
-    /// <summary>
-    /// Flies forward at desiredForwardSpeed and is destroyed after lifetime. Each step looks along
-    /// its path for world colliders and for hurtboxes of other teams than the owner's (within the
-    /// SphereCollider's radius) and reports the first impact to every IProjectileImpactBehavior.
-    /// </summary>
+    /// <summary>Each step reports the first world collider or enemy hurtbox (within the SphereCollider's radius) on its path.</summary>
     public class ProjectileSimple : MonoBehaviour
     {
         public float desiredForwardSpeed = 20f, lifetime = 5f;
@@ -84,7 +77,7 @@ namespace RoR2.Projectile
             if (HitSearch.Find(transform.position, step, step.magnitude, radius, controller ? controller.owner : null, impacted, out HitSearch.Hit hit))
             {
                 impacted.Add(hit.collider);
-                var info = new ProjectileImpactInfo { collider = hit.collider, estimatedPointOfImpact = hit.point, estimatedImpactNormal = hit.normal };
+                var info = new ProjectileImpactInfo { collider = hit.collider, estimatedPointOfImpact = hit.point };
                 foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
                     if (behaviour is IProjectileImpactBehavior impact && behaviour.enabled) impact.OnProjectileImpact(info);
             }
@@ -111,10 +104,7 @@ namespace RoR2.Projectile
                 {
                     attacker = controller ? controller.owner : null, inflictor = gameObject,
                     damage = damage ? damage.damage : 0f, crit = damage && damage.crit,
-                    force = transform.forward * (damage ? damage.force : 0f), position = impactInfo.estimatedPointOfImpact,
-                    procCoefficient = controller ? controller.procCoefficient : 1f,
-                    damageType = damage ? damage.damageType : DamageType.Generic,
-                    damageColorIndex = damage ? damage.damageColorIndex : DamageColorIndex.Default
+                    position = impactInfo.estimatedPointOfImpact, procCoefficient = controller ? controller.procCoefficient : 1f
                 });
                 Destroy(gameObject);
             }

@@ -6,10 +6,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    /// <summary>
-    /// Runs one EntityState at a time. SetNextState takes effect at the machine's next FixedUpdate
-    /// or Update; the machine starts in initialStateType (else mainStateType, else Idle).
-    /// </summary>
+    /// <summary>SetNextState takes effect at the next FixedUpdate or Update; starts in initialStateType, else mainStateType, else Idle.</summary>
     public class EntityStateMachine : MonoBehaviour
     {
         public string customName;
@@ -50,7 +47,6 @@ namespace RoR2
 
         public void SetNextStateToMain() => SetNextState(Create(mainStateType) ?? new Idle());
 
-        /// <summary>Leaves the current state and enters the given one now.</summary>
         public void SetState(EntityState newState)
         {
             if (newState == null) return;
@@ -80,11 +76,10 @@ namespace RoR2
         {
             EnsureStarted();
             if (nextState != null) SetState(nextState);
-            state?.Update();
         }
     }
 
-    /// <summary>Lists the body's state machines (no networking in the stand-in).</summary>
+    /// <summary>No networking in the stand-in: it only holds the list the plugin sets.</summary>
     public class NetworkStateMachine : MonoBehaviour
     {
         [SerializeField] private EntityStateMachine[] stateMachines = Array.Empty<EntityStateMachine>();
@@ -95,11 +90,7 @@ namespace RoR2
         public GenericSkill primary, secondary, utility, special;
     }
 
-    /// <summary>
-    /// A skill slot: its SkillDef is the family's first variant. Stock recharges every
-    /// finalRechargeInterval (baseRechargeInterval * cooldownScale); with
-    /// beginSkillCooldownOnSkillEnd the recharge waits until the activated state has left its machine.
-    /// </summary>
+    /// <summary>The SkillDef is the family's first variant; with beginSkillCooldownOnSkillEnd the recharge waits for the state to end.</summary>
     public class GenericSkill : MonoBehaviour
     {
         [SerializeField] private SkillFamily _skillFamily;
@@ -111,7 +102,6 @@ namespace RoR2
         public int maxStock => skillDef ? Math.Max(1, skillDef.baseMaxStock) : 1;
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float finalRechargeInterval => Mathf.Max(0f, baseRechargeInterval * cooldownScale);
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
 
         private float rechargeStopwatch;
         private EntityState runningState;
@@ -148,7 +138,6 @@ namespace RoR2
             stock = Math.Min(maxStock, stock + Math.Max(1, skillDef.rechargeStock));
         }
 
-        /// <summary>Activates the skill's state on its machine when stock and interrupt priority allow.</summary>
         public bool ExecuteIfReady()
         {
             EnsureSkillDef();
@@ -157,7 +146,6 @@ namespace RoR2
             if (!machine || !machine.CanInterruptState(skillDef.interruptPriority)) return false;
             EntityState newState = EntityStateCatalog.InstantiateState(skillDef.activationState);
             if (newState == null) return false;
-            if (newState is BaseSkillState skillState) skillState.activatorSkillSlot = this;
             machine.SetNextState(newState);
             stock -= skillDef.stockToConsume;
             runningState = newState; runningMachine = machine;
@@ -185,7 +173,6 @@ namespace RoR2.Skills
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
         public bool beginSkillCooldownOnSkillEnd, fullRestockOnAssign = true, cancelSprintingOnActivation = true,
             forceSprintDuringState, isCombatSkill = true, mustKeyPress;
-        public int skillIndex = -1;
     }
 
     public class SkillFamily : ScriptableObject
@@ -198,6 +185,5 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = Array.Empty<Variant>();
-        public int catalogIndex = -1;
     }
 }

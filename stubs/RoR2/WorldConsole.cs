@@ -9,7 +9,6 @@ using UnityEngine;
 
 namespace RoR2
 {
-    /// <summary>The current run; instance is set while a Run component lives.</summary>
     public class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
@@ -37,7 +36,6 @@ namespace RoR2
         public string commandName;
 
         public int Count => userArgs != null ? userArgs.Count : 0;
-        public string this[int i] => userArgs[i];
 
         public string GetArgString(int index)
         {
@@ -54,10 +52,7 @@ namespace RoR2
         }
     }
 
-    /// <summary>
-    /// The game's console: SubmitCmd runs one line, either a [ConCommand] (static methods of every loaded assembly
-    /// that references the game), "convar value" (sets it) or "convar" (prints it).
-    /// </summary>
+    /// <summary>SubmitCmd runs a [ConCommand] of any loaded assembly that references the game, or sets or prints a convar.</summary>
     public class Console : MonoBehaviour
     {
         public static Console instance { get; private set; }
@@ -80,7 +75,6 @@ namespace RoR2
         internal static ConVar.BaseConVar FindConVarStatic(string name) =>
             name != null && convars.TryGetValue(name, out ConVar.BaseConVar convar) ? convar : null;
 
-        /// <summary>Runs one console line.</summary>
         public void SubmitCmd(string line)
         {
             List<string> tokens = Tokenize(line);
@@ -185,7 +179,6 @@ namespace RoR2
             }
         }
 
-        /// <summary>Adds (or replaces) a token's text in a language.</summary>
         public static void Register(string language, string token, string text)
         {
             if (language == null || token == null) throw new ArgumentNullException(language == null ? nameof(language) : nameof(token));
@@ -205,17 +198,15 @@ namespace RoR2
 
 namespace RoR2.ConVar
 {
-    /// <summary>A console variable: a named string value.</summary>
     public class BaseConVar
     {
         public readonly string name;
-        public readonly string defaultValue;
         private string value;
 
         public BaseConVar(string name, string defaultValue)
         {
             this.name = name;
-            this.defaultValue = value = defaultValue;
+            value = defaultValue;
         }
 
         public string GetString() => value;

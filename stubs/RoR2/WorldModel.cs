@@ -7,7 +7,6 @@ using UnityEngine.Rendering;
 
 namespace RoR2
 {
-    /// <summary>The visible model of a body: renderer list, item display rules and custom displays.</summary>
     public class CharacterModel : MonoBehaviour
     {
         [Serializable]
@@ -16,7 +15,6 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
             public bool hideOnDeath;
         }
 
@@ -35,7 +33,6 @@ namespace RoR2
             childLocator = GetComponent<ChildLocator>();
         }
 
-        /// <summary>Records an instance shown for a display prefab (replacing a previous one).</summary>
         public void AddCustomDisplayPrefab(GameObject instance, GameObject prefab)
         {
             if (!prefab) return;
@@ -43,7 +40,6 @@ namespace RoR2
             customDisplays[prefab] = instance;
         }
 
-        /// <summary>Destroys the instance recorded for the prefab.</summary>
         public void RemoveCustomDisplayPrefab(GameObject prefab)
         {
             if (!prefab || !customDisplays.TryGetValue(prefab, out GameObject instance)) return;
@@ -55,12 +51,10 @@ namespace RoR2
     /// <summary>Per-body item display rules (the stand-in keeps only the asset itself).</summary>
     public class ItemDisplayRuleSet : ScriptableObject { }
 
-    /// <summary>Where a body's model lives.</summary>
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform;
         public Transform modelBaseTransform;
-        /// <summary>Animator used instead of the model's own one.</summary>
         public Animator forcedAnimatorAtStart;
         private Animator animator;
 
@@ -81,7 +75,6 @@ namespace RoR2
         }
     }
 
-    /// <summary>Named sockets of a model.</summary>
     public class ChildLocator : MonoBehaviour
     {
         [Serializable]
@@ -119,7 +112,6 @@ namespace RoR2
         }
     }
 
-    /// <summary>A collider that takes hits for a HealthComponent.</summary>
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
@@ -135,15 +127,11 @@ namespace RoR2
         public int bullseyeCount;
     }
 
-    /// <summary>A model's skins; ApplySkin shows one of them.</summary>
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
 
-        /// <summary>
-        /// Applies the skin's object activations and renderer infos to this model. A skin refers to objects of the
-        /// model it was made on (rootObject), so each reference is resolved by its path under rootObject.
-        /// </summary>
+        /// <summary>A skin refers to objects of the model it was made on (rootObject): each is resolved by its path.</summary>
         public void ApplySkin(int skinIndex)
         {
             if (skins == null || skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
@@ -205,14 +193,12 @@ namespace RoR2
         public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>();
     }
 
-    /// <summary>An item's display model: its renderers and the objects hidden when the owner dies.</summary>
     public class ItemDisplay : MonoBehaviour
     {
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
         public GameObject[] hideOnDeathObjects = Array.Empty<GameObject>();
     }
 
-    /// <summary>Camera settings of a body: the point the camera orbits.</summary>
     public class CameraTargetParams : MonoBehaviour
     {
         public Transform cameraPivotTransform;

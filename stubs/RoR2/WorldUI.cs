@@ -13,7 +13,6 @@ namespace RoR2.UI
         public static TMP_FontAsset defaultLanguageFont;
     }
 
-    /// <summary>One buff in the HUD's buff list.</summary>
     public class BuffIcon : MonoBehaviour
     {
         public BuffDef buffDef;
@@ -21,17 +20,13 @@ namespace RoR2.UI
         public RectTransform rectTransform;
     }
 
-    /// <summary>
-    /// The HUD's buff list for one body: each Update keeps exactly one BuffIcon child per buff the source has
-    /// (hidden buffs excepted), in catalog order left to right, with the stack count shown when above one.
-    /// </summary>
+    /// <summary>Each Update keeps one BuffIcon child per shown buff of the source, in catalog order, counts above one shown.</summary>
     public class BuffDisplay : MonoBehaviour
     {
         public const float iconSize = 24f;
         private CharacterBody source;
         private readonly List<BuffIcon> icons = new List<BuffIcon>();
 
-        /// <summary>Sets the body whose buffs are listed (the HUD does this for its target).</summary>
         public void SetSource(CharacterBody body) { source = body; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -9,10 +9,8 @@ using Object = UnityEngine.Object;
 namespace StandIn
 {
     /// <summary>
-    /// The frame loop. Step(seconds) advances simulated time: fixed steps of 0.02 s (FixedUpdate) as
-    /// they fall due, and frames of 1/60 s (Update, coroutines, LateUpdate, end-of-frame coroutines,
-    /// pending Destroy). Exceptions thrown by lifecycle methods and coroutines are printed to stdout
-    /// and collected in <see cref="Exceptions"/>.
+    /// The frame loop: fixed steps of 0.02 s as they fall due, then frames of 1/60 s (Update, coroutines, LateUpdate,
+    /// end-of-frame coroutines, pending Destroy). Exceptions from lifecycle methods and coroutines are printed and kept.
     /// </summary>
     public static class Engine
     {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Bootstrap;
 using RoR2;
 using RoR2.ContentManagement;
@@ -13,31 +12,17 @@ using Object = UnityEngine.Object;
 
 namespace StandIn
 {
-    /// <summary>
-    /// What the game does around the plugin: Boot (the game's content, the console, the plugin through the
-    /// Chainloader, then the catalogs made available), StartRun (a stage with a ground, the player, monsters
-    /// and the HUD's buff list) and SpawnMonster.
-    /// </summary>
     public static class Host
     {
         private static bool booted;
         private static readonly List<CharacterBody> monsters = new List<CharacterBody>();
 
-        /// <summary>The plugins the Chainloader loaded at Boot.</summary>
-        public static IReadOnlyList<BaseUnityPlugin> Plugins { get; private set; } = Array.Empty<BaseUnityPlugin>();
-        /// <summary>The current run's player body: the player master's current body (null before the first run).</summary>
         public static CharacterBody Player => PlayerMaster ? PlayerMaster.GetBody() : null;
         public static CharacterMaster PlayerMaster { get; private set; }
-        /// <summary>The HUD's buff list, whose source is the player body.</summary>
         public static BuffDisplay Hud { get; private set; }
-        public static Run CurrentRun { get; private set; }
-        /// <summary>The monsters spawned in the current run.</summary>
         public static IReadOnlyList<CharacterBody> Monsters => monsters;
 
-        /// <summary>
-        /// Once per process (later calls do nothing): creates the console, registers the game's own content,
-        /// loads the plugin assembly with the Chainloader, makes the catalogs available and runs one frame.
-        /// </summary>
+        /// <summary>Once per process; later calls do nothing.</summary>
         public static void Boot(Assembly pluginAssembly)
         {
             if (booted) return;
@@ -60,16 +45,14 @@ namespace StandIn
             Language.Register("en", "COMMANDO_BODY_NAME", "Commando");
             Language.Register("en", "COMMANDO_BODY_SUBTITLE", "Soldier of Fortune");
 
-            if (pluginAssembly != null) Plugins = Chainloader.Load(pluginAssembly);
+            if (pluginAssembly != null) Chainloader.Load(pluginAssembly);
             ContentManager.MakeAvailable();
             Engine.Frame();
         }
 
         /// <summary>
-        /// Starts a run as the survivor (SurvivorDef cachedName, e.g. "SennaSurvivor" or "Commando"): the previous
-        /// stage's objects are destroyed (all but those kept with DontDestroyOnLoad), then a Run, a ground on the
-        /// world layer (top at y = 0), the player master and body at the origin facing +z, <paramref name="monsters"/>
-        /// Commando monsters ahead along +z and the HUD's buff list; a few frames run so every Start has run.
+        /// The previous stage's objects are destroyed (all but those kept with DontDestroyOnLoad); the ground's top is
+        /// at y = 0; a few frames run so every Start has run.
         /// </summary>
         public static CharacterBody StartRun(string survivorName, int monsters = 3)
         {
@@ -79,7 +62,7 @@ namespace StandIn
                 throw new ArgumentException($"No survivor \"{survivorName}\"; known: {string.Join(", ", SurvivorCatalog.allSurvivorDefs.Select(s => s.cachedName))}");
             ClearStage();
 
-            CurrentRun = new GameObject("Run").AddComponent<Run>();
+            new GameObject("Run").AddComponent<Run>();
             var ground = new GameObject("Ground");
             ground.layer = LayerIndex.world.intVal;
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
@@ -108,7 +91,6 @@ namespace StandIn
             return Player;
         }
 
-        /// <summary>A Commando monster (master from CommandoMonsterMaster, team Monster) at the position, facing -z.</summary>
         public static CharacterBody SpawnMonster(Vector3 position, bool boss = false)
         {
             if (!booted) throw new InvalidOperationException("StandIn.Host.Boot must run before SpawnMonster.");
@@ -123,16 +105,15 @@ namespace StandIn
             return body;
         }
 
-        /// <summary>As a stage load: destroys every root object not kept with DontDestroyOnLoad.</summary>
         private static void ClearStage()
         {
             foreach (GameObject go in Engine.LiveObjects().ToList())
                 if (go && !go.transform.parent && !go.keepOnLoad) Object.DestroyImmediate(go);
             monsters.Clear();
-            PlayerMaster = null; Hud = null; CurrentRun = null;
+            PlayerMaster = null; Hud = null;
         }
 
-        /// <summary>The HUD's target: the buff list follows the player's current body (e.g. after a respawn).</summary>
+        /// <summary>The buff list follows the player's current body (e.g. after a respawn).</summary>
         [DefaultExecutionOrder(-100)]
         private sealed class HudTarget : MonoBehaviour
         {

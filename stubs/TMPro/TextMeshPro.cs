@@ -3,10 +3,10 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     /// <summary>TMP's flag values (horizontal | vertical).</summary>
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, BottomLeft = 1025, Bottom = 1026 }
+    public enum TextAlignmentOptions { TopLeft = 257, BottomLeft = 1025 }
 
     public class TMP_FontAsset : ScriptableObject { }
 

@@ -25,7 +25,7 @@ namespace UnityEngine
         internal AnimationClip[] Clips => clips;
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 
     public struct AnimatorStateInfo
     {
@@ -38,9 +38,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// States are the controller's clips; the default state is the first clip. Time advances by deltaTime x speed in the
-    /// frame (the engine runs this before other LateUpdates, i.e. after every Update, as Unity evaluates animators).
-    /// Play and CrossFade requests take effect at the next evaluation (or an explicit Update(0)).
+    /// States are the controller's clips, the first being the default. LateUpdate, run before the others as Unity evaluates
+    /// animators after every Update, applies pending Play/CrossFade requests and advances time by deltaTime x speed.
     /// </summary>
     [DefaultExecutionOrder(-32000)]
     public sealed class Animator : Behaviour
@@ -184,7 +183,6 @@ namespace UnityEngine
         /// <summary>Back to the default state (the first clip) at time 0 on every layer, dropping transitions and requests.</summary>
         public void Rebind() { layers = null; Layers(); }
 
-        /// <summary>Evaluates the animator: applies pending Play/CrossFade requests, then advances by deltaTime x speed.</summary>
         public void Update(float deltaTime)
         {
             if (!m_Controller || m_Controller.Clips.Length == 0) return;

@@ -16,16 +16,12 @@ namespace UnityEngine
     {
         [SerializeField] Keyframe[] m_Keys;
 
-        public AnimationCurve() { keys = null; }
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
-        /// <summary>Keys sorted by time (copied in and out, as Unity does).</summary>
-        public Keyframe[] keys
+        /// <summary>The keys are copied and sorted by time.</summary>
+        public AnimationCurve(params Keyframe[] keys)
         {
-            get => (Keyframe[])m_Keys.Clone();
-            set { m_Keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone(); Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time)); }
+            m_Keys = keys == null ? new Keyframe[0] : (Keyframe[])keys.Clone();
+            Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
         }
-        public int length => m_Keys.Length;
 
         /// <summary>A straight line: tangents equal the slope, so the Hermite segment is exactly linear.</summary>
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
@@ -73,9 +69,6 @@ namespace UnityEngine
     {
         [SerializeField] GradientColorKey[] m_ColorKeys = { new GradientColorKey(new Color(1f, 1f, 1f, 1f), 0f), new GradientColorKey(new Color(1f, 1f, 1f, 1f), 1f) };
         [SerializeField] GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_ColorKeys.Clone(); set => SetKeys(value, m_AlphaKeys); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_AlphaKeys.Clone(); set => SetKeys(m_ColorKeys, value); }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {

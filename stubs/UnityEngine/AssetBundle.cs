@@ -1,28 +1,13 @@
 // Stand-in for the Unity engine: AssetBundle reading the stand-in's JSON bundle format (prefabs, textures, shaders, materials, meshes, animator controllers, text assets), and TextAsset.
-//
-// The bundle format (AssetBundle.LoadFromMemory reads it; the plugin's resources are written in it):
-//   UTF-8 JSON object `{ "assets": { "<asset path>": <asset>, ... } }` where each asset is one of
-//   `{"type":"GameObject", "object": <node>}`, `{"type":"Texture2D","name":..,"width":1,"height":1}`,
-//   `{"type":"Shader","name":"<shader name>"}`, `{"type":"Material","name":..,"shader":"<shader name>",
-//   "texture":"<asset path of a Texture2D or null>", "color":[r,g,b,a], "floats":{..}}`,
-//   `{"type":"Mesh","name":..,"vertices":[[x,y,z],..],"triangles":[..]}`,
-//   `{"type":"TextAsset","name":..,"text": <any JSON value>}` (LoadAsset<TextAsset>.text returns that value's JSON
-//   text; a JSON string gives its contents), `{"type":"AnimatorController","name":..,"layers":2,"clips":[{"name":"Idle","length":1.0},..]}`.
-//   A <node> is `{"name":..,"active":true,"layer":0,"position":[x,y,z],"rotation":[ex,ey,ez] (Euler degrees),
-//   "scale":[x,y,z],"components":[<component>..],"children":[<node>..]}` (all keys optional except name).
-//   Components: `{"type":"SkinnedMeshRenderer","mesh":"<mesh asset path>","materials":["<material path>",..],
-//   "bones":["<transform name>",..],"rootBone":"<name>"}`, `{"type":"MeshFilter","mesh":..}`,
-//   `{"type":"MeshRenderer","materials":[..]}`, `{"type":"Animator","controller":"<controller asset path>"}`,
-//   `{"type":"ParticleSystem", "main":{"duration":1,"loop":false,"startLifetime":1,"startSpeed":1,"startSize":1,
-//   "startDelay":0,"maxParticles":100,"simulationSpace":"Local"}, "emission":{"rateOverTime":10,"bursts":[[time,
-//   count],..]}}`, `{"type":"ParticleSystemRenderer","material":"<material path>","renderMode":"Billboard","mesh":..}`.
-//   Asset references are asset paths inside the same bundle.
-// Stand-in details: asset paths compare without case (as Unity's); every asset is built once, at load; prefabs live
-// under one hidden inactive holder per bundle (so they never wake), with the node's own active flag, which
-// Instantiate copies; bones and rootBone resolve by transform name within the prefab (first in depth-first order);
-// a ParticleSystem without a listed ParticleSystemRenderer gets one (as Unity requires); omitted values keep Unity's
-// defaults. Bytes that are not such a JSON document load as null; a well-formed document with bad content throws
-// InvalidDataException naming the asset.
+// Format: {"assets": {"<asset path>": {"type": T, ...}}}, T one of Texture2D (width, height), Shader (name), Material (shader
+// name, texture path, color [r,g,b,a], floats {}), Mesh (vertices [[x,y,z]..], triangles), TextAsset (text: any JSON value, a
+// string giving its contents), AnimatorController (layers, clips [{name, length}]) and GameObject (object: a node {name, active,
+// layer, position, rotation in Euler degrees, scale, components, children}). Components: SkinnedMeshRenderer (mesh, materials,
+// bones and rootBone by transform name), MeshFilter (mesh), MeshRenderer (materials), Animator (controller), ParticleSystem
+// (main {duration, loop, startLifetime, startSpeed, startSize, startDelay, maxParticles, simulationSpace}, emission
+// {rateOverTime, bursts [[time, count]..]}), ParticleSystemRenderer (material, renderMode, mesh). References are asset paths in
+// the same bundle, compared without case. Prefabs live under an inactive holder, so they never wake. Bytes that are not such a
+// document load as null; bad content throws InvalidDataException naming the asset.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -8,13 +8,7 @@ using StandIn;
 
 namespace UnityEngine
 {
-    /// <summary>
-    /// Instantiate: clones a GameObject hierarchy (names, activity, layers, local transforms) and
-    /// each component as a fresh instance whose public and [SerializeField] fields are copied. Values
-    /// are copied deeply through arrays, List&lt;T&gt;, structs and [Serializable] classes; references to
-    /// GameObjects/Components inside the copied hierarchy are remapped to their copies, other
-    /// references (assets, outside objects) are kept.
-    /// </summary>
+    /// <summary>Clones a hierarchy; public and [SerializeField] fields are copied deeply, references into the copy remapped.</summary>
     internal static class Cloner
     {
         private const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
@@ -111,11 +105,7 @@ namespace UnityEngine
             return dst;
         }
 
-        /// <summary>
-        /// Copies the serialized fields (public or [SerializeField], not static/readonly/[NonSerialized])
-        /// declared from the runtime type up to, not including, <paramref name="stopAt"/> (default: the
-        /// engine's Component/Behaviour/MonoBehaviour bases).
-        /// </summary>
+        /// <summary>Copies the serialized fields declared below <paramref name="stopAt"/> (default: the engine's base classes).</summary>
         internal static void CopySerializedFields(object src, object dst, Type stopAt, Dictionary<Object, Object> map)
         {
             foreach (FieldInfo f in SerializedFields(src.GetType(), stopAt))

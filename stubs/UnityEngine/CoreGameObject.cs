@@ -5,7 +5,7 @@ using StandIn;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Cylinder = 2, Quad = 5 }
 
     public sealed class GameObject : Object
     {
@@ -15,7 +15,6 @@ namespace UnityEngine
         internal bool keepOnLoad;
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -136,10 +135,7 @@ namespace UnityEngine
         // ---- primitives ----
         private static readonly Dictionary<PrimitiveType, Mesh> primitiveMeshes = new Dictionary<PrimitiveType, Mesh>();
 
-        /// <summary>
-        /// Sphere of diameter 1, capsule and cylinder 2 tall with radius 0.5, cube 1, quad 1x1 in XY,
-        /// plane 10x10 in XZ; each with MeshFilter, MeshRenderer and a collider.
-        /// </summary>
+        /// <summary>Sphere of diameter 1, cylinder 2 tall with radius 0.5, quad 1x1 in XY; each with MeshFilter, MeshRenderer and a collider.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -148,11 +144,8 @@ namespace UnityEngine
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>().radius = 0.5f; break;
-                case PrimitiveType.Capsule:
                 case PrimitiveType.Cylinder: { var c = go.AddComponent<CapsuleCollider>(); c.radius = 0.5f; c.height = 2f; break; }
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>().size = Vector3.one; break;
                 case PrimitiveType.Quad: go.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0f); break;
-                case PrimitiveType.Plane: go.AddComponent<BoxCollider>().size = new Vector3(10f, 0f, 10f); break;
             }
             return go;
         }
@@ -167,14 +160,12 @@ namespace UnityEngine
                     v = new[] { new Vector3(0.5f, 0, 0), new Vector3(-0.5f, 0, 0), new Vector3(0, 0.5f, 0), new Vector3(0, -0.5f, 0), new Vector3(0, 0, 0.5f), new Vector3(0, 0, -0.5f) };
                     tri = new[] { 2, 4, 0, 2, 0, 5, 2, 5, 1, 2, 1, 4, 3, 0, 4, 3, 5, 0, 3, 1, 5, 3, 4, 1 };
                     break;
-                case PrimitiveType.Capsule:
                 case PrimitiveType.Cylinder:
                     {
-                        // Two rings of 8 at y = +-1 (capsule: +-0.5 plus the two tips at +-1).
-                        bool capsule = type == PrimitiveType.Capsule; float h = capsule ? 0.5f : 1f;
+                        // Two rings of 8 at y = +-1 and the two cap centres.
                         var list = new List<Vector3>(); var t = new List<int>();
-                        for (int i = 0; i < 8; i++) { float a = i * Mathf.PI / 4f; list.Add(new Vector3(Mathf.Cos(a) * 0.5f, h, Mathf.Sin(a) * 0.5f)); }
-                        for (int i = 0; i < 8; i++) { float a = i * Mathf.PI / 4f; list.Add(new Vector3(Mathf.Cos(a) * 0.5f, -h, Mathf.Sin(a) * 0.5f)); }
+                        for (int i = 0; i < 8; i++) { float a = i * Mathf.PI / 4f; list.Add(new Vector3(Mathf.Cos(a) * 0.5f, 1f, Mathf.Sin(a) * 0.5f)); }
+                        for (int i = 0; i < 8; i++) { float a = i * Mathf.PI / 4f; list.Add(new Vector3(Mathf.Cos(a) * 0.5f, -1f, Mathf.Sin(a) * 0.5f)); }
                         list.Add(new Vector3(0, 1f, 0)); list.Add(new Vector3(0, -1f, 0));
                         for (int i = 0; i < 8; i++)
                         {
@@ -184,18 +175,9 @@ namespace UnityEngine
                         v = list.ToArray(); tri = t.ToArray();
                         break;
                     }
-                case PrimitiveType.Quad:
+                default: // quad
                     v = new[] { new Vector3(-0.5f, -0.5f, 0), new Vector3(0.5f, -0.5f, 0), new Vector3(-0.5f, 0.5f, 0), new Vector3(0.5f, 0.5f, 0) };
                     tri = new[] { 0, 3, 1, 3, 0, 2 };
-                    break;
-                case PrimitiveType.Plane:
-                    v = new[] { new Vector3(-5f, 0, -5f), new Vector3(5f, 0, -5f), new Vector3(-5f, 0, 5f), new Vector3(5f, 0, 5f) };
-                    tri = new[] { 0, 2, 3, 0, 3, 1 };
-                    break;
-                default: // cube
-                    v = new Vector3[8];
-                    for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f);
-                    tri = new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3 };
                     break;
             }
             var mesh = new Mesh { name = type.ToString() };

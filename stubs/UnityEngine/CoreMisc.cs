@@ -20,7 +20,6 @@ namespace UnityEngine
         public static float fixedTime => Engine.FixedTime;
         public static float fixedDeltaTime => (float)Engine.FixedDelta;
         public static float unscaledTime => Engine.FrameTime;
-        public static int frameCount => Engine.frameCount;
     }
 
     /// <summary>Console output: every message is one line on standard output (read at call time).</summary>
@@ -28,16 +27,10 @@ namespace UnityEngine
     {
         private static void Write(object message) => Console.Out.WriteLine(message?.ToString() ?? "Null");
         public static void Log(object message) => Write(message);
-        public static void LogWarning(object message) => Write(message);
         public static void LogError(object message) => Write(message);
-        public static void LogException(Exception exception) => Write(exception);
     }
 
-    /// <summary>
-    /// FromJson: constructs T (field initializers run), then fills the public and [SerializeField]
-    /// fields present in the JSON; absent fields keep their initial values. Nested [Serializable]
-    /// classes, structs, arrays and List&lt;T&gt; are read recursively.
-    /// </summary>
+    /// <summary>FromJson fills the public and [SerializeField] fields present in the JSON, recursively; absent fields keep their initializers.</summary>
     public static class JsonUtility
     {
         private static readonly JsonDocumentOptions options = new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };

@@ -6,10 +6,7 @@ using StandIn;
 
 namespace UnityEngine
 {
-    /// <summary>
-    /// Base of every engine object. A destroyed object compares equal to null and converts to false,
-    /// while the C# reference itself stays non-null (so ?. and ?? see it, as in Unity).
-    /// </summary>
+    /// <summary>A destroyed object equals null and converts to false; the C# reference stays non-null (?. and ?? see it), as in Unity.</summary>
     public class Object
     {
         private static int lastInstanceId;
@@ -26,7 +23,6 @@ namespace UnityEngine
             set { if (this is Component c) { if (!ReferenceEquals(c.go, null)) c.go.m_Name = value; } else m_Name = value; }
         }
 
-        public int GetInstanceID() => instanceId;
         public override int GetHashCode() => instanceId;
         public override bool Equals(object other)
         {
@@ -44,18 +40,10 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override string ToString() => destroyed ? "null" : name + " (" + GetType().FullName + ")";
 
-        /// <summary>
-        /// Copy hook used by Instantiate for assets (anything that is neither a GameObject nor a
-        /// Component). Default: a memberwise copy. Mesh, Material, ScriptableObject... may override.
-        /// </summary>
+        /// <summary>Instantiate's copy of an asset (neither GameObject nor Component): memberwise by default.</summary>
         protected internal virtual Object CloneAsset() => (Object)MemberwiseClone();
 
         // ---- Instantiate ----
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Instantiate(original, parent, instantiateInWorldSpace, false, default, default);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Instantiate(original, null, false, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Instantiate(original, parent, false, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Instantiate(original, parent, worldPositionStays, false, default, default);

@@ -32,7 +32,6 @@ namespace UnityEngine
             get => m_Parent is null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
             set => m_LocalRotation = Quaternion.Normalize(m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value);
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         /// <summary>World scale: the world images of the local axes measured along the world rotation's axes.</summary>
         public Vector3 lossyScale
         {
@@ -44,7 +43,6 @@ namespace UnityEngine
             }
         }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
@@ -76,7 +74,6 @@ namespace UnityEngine
 
         // ---- hierarchy ----
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public void SetParent(Transform parent) => SetParent(parent, true);
         /// <summary>Re-parents; with worldPositionStays the world position, rotation and (roughly) scale are kept.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -97,8 +94,6 @@ namespace UnityEngine
             bool now = go.activeInHierarchy;
             if (was != now) Engine.HierarchyActivityChanged(go, now);
         }
-        public Transform root { get { Transform t = this; while (!(t.m_Parent is null)) t = t.m_Parent; return t; } }
-        public int childCount => m_Children.Count;
         public Transform GetChild(int index)
         {
             if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");

@@ -25,8 +25,6 @@ namespace UnityEngine.Networking
         public bool Equals(NetworkInstanceId other) => m_Value == other.m_Value;
         public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
         public override int GetHashCode() => (int)m_Value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value == b.m_Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value != b.m_Value;
         public override string ToString() => m_Value.ToString();
     }
 
@@ -63,11 +61,7 @@ namespace UnityEngine.Networking
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
         public void Write(bool value) => writer.Write(value);
         public void Write(byte value) => writer.Write(value);
-        public void Write(int value) => writer.Write(value);
-        public void Write(uint value) => writer.Write(value);
         public void Write(float value) => writer.Write(value);
-        /// <summary>Null strings are written as empty.</summary>
-        public void Write(string value) => writer.Write(value ?? "");
         public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
         public void Write(NetworkInstanceId value) => writer.Write(value.Value);
     }
@@ -79,10 +73,7 @@ namespace UnityEngine.Networking
         public NetworkReader(byte[] buffer) { reader = new BinaryReader(new MemoryStream(buffer ?? new byte[0], false), Encoding.UTF8); }
         public bool ReadBoolean() => reader.ReadBoolean();
         public byte ReadByte() => reader.ReadByte();
-        public int ReadInt32() => reader.ReadInt32();
-        public uint ReadUInt32() => reader.ReadUInt32();
         public float ReadSingle() => reader.ReadSingle();
-        public string ReadString() => reader.ReadString();
         public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(reader.ReadUInt32());
     }

@@ -4,20 +4,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemTrailMode { PerParticle = 0, Ribbon = 1 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3 }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Circle = 10 }
+    public enum ParticleSystemTrailMode { PerParticle = 0 }
+    public enum ParticleSystemRenderMode { Billboard = 0, Mesh = 4, None = 5 }
+    public enum ParticleSystemRenderSpace { View = 0, Local = 2 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1 }
 
-    /// <summary>
-    /// A Component in Unity; here a Behaviour so the engine's frame loop steps it (Awake adds the required
-    /// ParticleSystemRenderer, OnEnable plays when playOnAwake, Update simulates by Time.deltaTime unless paused).
-    /// </summary>
+    /// <summary>A Component in Unity; a Behaviour here so that the frame loop steps it (it plays on enable, as playOnAwake).</summary>
     public sealed class ParticleSystem : Behaviour
     {
         /// <summary>All module values (serialized, so Instantiate copies a configured system).</summary>
@@ -25,16 +22,15 @@ namespace UnityEngine
         internal sealed class Settings
         {
             public float duration = 5f;
-            public bool loop = true, playOnAwake = true;
+            public bool loop = true;
             public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f;
-            public bool startSize3D, startRotation3D;
+            public bool startRotation3D;
             public MinMaxCurve startSizeX = 1f, startSizeY = 1f, startSizeZ = 1f;
             public MinMaxCurve startRotationX = 0f, startRotationY = 0f, startRotationZ = 0f;
             public MinMaxGradient startColor = new Color(1f, 1f, 1f, 1f);
             public ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public int maxParticles = 1000;
-            public bool emissionEnabled = true;
             public MinMaxCurve rateOverTime = 10f;
             public Burst[] bursts = new Burst[0];
             public bool shapeEnabled = true;
@@ -68,15 +64,10 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public TrailModule trails => new TrailModule(this);
 
-        public bool isPlaying => playing;
-        public bool isPaused => paused;
-        public bool isStopped => !playing && !paused && live.Count == 0;
-        public bool isEmitting => playing && m_Settings.emissionEnabled && (m_Settings.loop || systemTime < m_Settings.duration);
         public int particleCount => live.Count;
-        public float time => systemTime;
 
         void Awake() { if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>(); }
-        void OnEnable() { if (m_Settings.playOnAwake && !playing && !paused) Play(false); }
+        void OnEnable() { if (!playing && !paused) Play(false); }
         void Update() { if (!paused) Advance(Time.deltaTime); }
 
         IEnumerable<ParticleSystem> Targets(bool withChildren)
@@ -99,7 +90,7 @@ namespace UnityEngine
         void Restart()
         {
             playing = true; paused = false; systemTime = 0f; pendingEmission = 0f;
-            delayLeft = Math.Max(0f, m_Settings.startDelay.Evaluate(0f, (float)random.NextDouble()));
+            delayLeft = Math.Max(0f, m_Settings.startDelay.Evaluate(0f));
         }
 
         /// <summary>Stops emission; StopEmittingAndClear also removes the live particles.</summary>
@@ -111,8 +102,6 @@ namespace UnityEngine
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.live.Clear();
             }
         }
-
-        public void Clear(bool withChildren = true) { foreach (var ps in Targets(withChildren)) ps.live.Clear(); }
 
         /// <summary>Fast-forwards by t seconds (restart: from a cleared system at time 0) and leaves the system paused, as Unity does.</summary>
         public void Simulate(float t, bool withChildren = true, bool restart = true)
@@ -151,7 +140,7 @@ namespace UnityEngine
                 if (s.velocityEnabled)
                 {
                     float age = p.startLifetime > 0f ? 1f - p.remainingLifetime / p.startLifetime : 1f;
-                    velocity += ToSimulationSpace(new Vector3(s.velocityX.Evaluate(age, p.Lerp), s.velocityY.Evaluate(age, p.Lerp), s.velocityZ.Evaluate(age, p.Lerp)), s.velocitySpace);
+                    velocity += ToSimulationSpace(new Vector3(s.velocityX.Evaluate(age), s.velocityY.Evaluate(age), s.velocityZ.Evaluate(age)), s.velocitySpace);
                 }
                 p.position += velocity * dt;
                 live[i] = p;
@@ -165,15 +154,12 @@ namespace UnityEngine
                 float step = Math.Min(dt, duration - systemTime);
                 if (step <= 0f) { if (s.loop) { systemTime = 0f; continue; } break; }
                 float from = systemTime, to = dt >= duration - systemTime ? duration : systemTime + step;
-                if (s.emissionEnabled)
-                {
-                    pendingEmission += Math.Max(0f, s.rateOverTime.Evaluate(from / duration, (float)random.NextDouble())) * step;
-                    int whole = (int)pendingEmission; pendingEmission -= whole;
-                    Emit(whole);
-                    foreach (var burst in s.bursts)
-                        if (burst.time >= from && (burst.time < to || to >= duration && burst.time <= duration && from < duration))
-                            Emit((int)Math.Round(burst.count.Evaluate(0f, (float)random.NextDouble())));
-                }
+                pendingEmission += Math.Max(0f, s.rateOverTime.Evaluate(from / duration)) * step;
+                int whole = (int)pendingEmission; pendingEmission -= whole;
+                Emit(whole);
+                foreach (var burst in s.bursts)
+                    if (burst.time >= from && (burst.time < to || to >= duration && burst.time <= duration && from < duration))
+                        Emit((int)Math.Round(burst.count.Evaluate(0f)));
                 dt -= step;
                 systemTime = to;
                 if (systemTime >= duration && s.loop) systemTime = 0f;
@@ -194,7 +180,6 @@ namespace UnityEngine
             var s = m_Settings;
             for (int n = 0; n < count && live.Count < s.maxParticles; n++)
             {
-                float lerp = (float)random.NextDouble();
                 Vector3 offset = Vector3.zero;
                 if (s.shapeEnabled && s.radius > 0f)
                 {
@@ -204,21 +189,20 @@ namespace UnityEngine
                         ? new Vector3((float)(random.NextDouble() * 2 - 1), (float)(random.NextDouble() * 2 - 1), (float)(random.NextDouble() * 2 - 1)).normalized * (float)r
                         : new Vector3((float)(Math.Cos(a) * r), (float)(Math.Sin(a) * r), 0f);
                 }
-                Vector3 velocity = new Vector3(0f, 0f, 1f) * s.startSpeed.Evaluate(0f, lerp);
+                Vector3 velocity = new Vector3(0f, 0f, 1f) * s.startSpeed.Evaluate(0f);
                 bool world = s.simulationSpace == ParticleSystemSimulationSpace.World;
-                float sizeX = s.startSizeX.Evaluate(0f, lerp);
-                float life = Math.Max(0.0001f, s.startLifetime.Evaluate(0f, lerp));
+                float size = s.startSizeX.Evaluate(0f);
+                float life = Math.Max(0.0001f, s.startLifetime.Evaluate(0f));
                 live.Add(new Particle
                 {
                     position = world ? transform.TransformPoint(offset) : offset,
                     velocity = world ? transform.TransformDirection(velocity) : velocity,
                     startLifetime = life,
                     remainingLifetime = life,
-                    startSize3D = s.startSize3D ? new Vector3(sizeX, s.startSizeY.Evaluate(0f, lerp), s.startSizeZ.Evaluate(0f, lerp)) : new Vector3(sizeX, sizeX, sizeX),
-                    startColor = s.startColor.Evaluate(0f, lerp),
-                    rotation3D = (s.startRotation3D ? new Vector3(s.startRotationX.Evaluate(0f, lerp), s.startRotationY.Evaluate(0f, lerp), s.startRotationZ.Evaluate(0f, lerp)) : new Vector3(0f, 0f, s.startRotationZ.Evaluate(0f, lerp))) * Mathf.Rad2Deg,
+                    startSize3D = new Vector3(size, size, size),
+                    startColor = s.startColor.Evaluate(0f),
+                    rotation3D = (s.startRotation3D ? new Vector3(s.startRotationX.Evaluate(0f), s.startRotationY.Evaluate(0f), s.startRotationZ.Evaluate(0f)) : new Vector3(0f, 0f, s.startRotationZ.Evaluate(0f))) * Mathf.Rad2Deg,
                     randomSeed = ++seeds,
-                    Lerp = lerp,
                 });
             }
         }
@@ -227,43 +211,26 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             [SerializeField] ParticleSystemCurveMode m_Mode;
-            [SerializeField] float m_ConstantMin, m_ConstantMax, m_CurveMultiplier;
+            [SerializeField] float m_ConstantMax, m_CurveMultiplier;
             [SerializeField] AnimationCurve m_CurveMax;
 
-            public MinMaxCurve(float constant) { m_Mode = ParticleSystemCurveMode.Constant; m_ConstantMin = m_ConstantMax = constant; m_CurveMultiplier = constant; m_CurveMax = null; }
-            public MinMaxCurve(float min, float max) { m_Mode = ParticleSystemCurveMode.TwoConstants; m_ConstantMin = min; m_ConstantMax = max; m_CurveMultiplier = 1f; m_CurveMax = null; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) { m_Mode = ParticleSystemCurveMode.Curve; m_ConstantMin = m_ConstantMax = 0f; m_CurveMultiplier = multiplier; m_CurveMax = curve; }
+            public MinMaxCurve(float constant) { m_Mode = ParticleSystemCurveMode.Constant; m_ConstantMax = constant; m_CurveMultiplier = constant; m_CurveMax = null; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { m_Mode = ParticleSystemCurveMode.Curve; m_ConstantMax = 0f; m_CurveMultiplier = multiplier; m_CurveMax = curve; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
-            public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
             /// <summary>As in Unity, the constant is the same value as constantMax.</summary>
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
-            public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
 
-            /// <summary>The value at normalized time (curves) with the given 0-1 random blend (two constants).</summary>
-            public float Evaluate(float time, float lerpFactor) => m_Mode switch
-            {
-                ParticleSystemCurveMode.TwoConstants => m_ConstantMin + (m_ConstantMax - m_ConstantMin) * lerpFactor,
-                ParticleSystemCurveMode.Curve or ParticleSystemCurveMode.TwoCurves => (m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f) * m_CurveMultiplier,
-                _ => m_ConstantMax,
-            };
-            public float Evaluate(float time) => Evaluate(time, 1f);
+            /// <summary>The value at normalized time.</summary>
+            internal float Evaluate(float time) => m_Mode == ParticleSystemCurveMode.Curve ? (m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f) * m_CurveMultiplier : m_ConstantMax;
 
-            /// <summary>The module "...Multiplier" value: the constant for constant modes, else the curve multiplier.</summary>
+            /// <summary>The module "...Multiplier" value: the constant for a constant, else the curve multiplier.</summary>
             internal float Multiplier
             {
-                get => m_Mode == ParticleSystemCurveMode.Constant || m_Mode == ParticleSystemCurveMode.TwoConstants ? m_ConstantMax : m_CurveMultiplier;
-                set
-                {
-                    if (m_Mode == ParticleSystemCurveMode.Constant) m_ConstantMax = value;
-                    else if (m_Mode == ParticleSystemCurveMode.TwoConstants) { m_ConstantMin = m_ConstantMax != 0f ? m_ConstantMin * value / m_ConstantMax : value; m_ConstantMax = value; }
-                    else m_CurveMultiplier = value;
-                }
+                get => m_Mode == ParticleSystemCurveMode.Constant ? m_ConstantMax : m_CurveMultiplier;
+                set { if (m_Mode == ParticleSystemCurveMode.Constant) m_ConstantMax = value; else m_CurveMultiplier = value; }
             }
         }
 
@@ -271,30 +238,16 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             [SerializeField] ParticleSystemGradientMode m_Mode;
-            [SerializeField] Color m_ColorMin, m_ColorMax;
-            [SerializeField] Gradient m_GradientMin, m_GradientMax;
+            [SerializeField] Color m_ColorMax;
+            [SerializeField] Gradient m_GradientMax;
 
-            public MinMaxGradient(Color color) { m_Mode = ParticleSystemGradientMode.Color; m_ColorMin = m_ColorMax = color; m_GradientMin = m_GradientMax = null; }
-            public MinMaxGradient(Color min, Color max) { m_Mode = ParticleSystemGradientMode.TwoColors; m_ColorMin = min; m_ColorMax = max; m_GradientMin = m_GradientMax = null; }
-            public MinMaxGradient(Gradient gradient) { m_Mode = ParticleSystemGradientMode.Gradient; m_ColorMin = m_ColorMax = new Color(1f, 1f, 1f, 1f); m_GradientMin = null; m_GradientMax = gradient; }
+            public MinMaxGradient(Color color) { m_Mode = ParticleSystemGradientMode.Color; m_ColorMax = color; m_GradientMax = null; }
+            public MinMaxGradient(Gradient gradient) { m_Mode = ParticleSystemGradientMode.Gradient; m_ColorMax = new Color(1f, 1f, 1f, 1f); m_GradientMax = gradient; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
 
-            public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
-            public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
-            public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-
-            public Color Evaluate(float time, float lerpFactor) => m_Mode switch
-            {
-                ParticleSystemGradientMode.TwoColors => Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor),
-                ParticleSystemGradientMode.Gradient => m_GradientMax != null ? m_GradientMax.Evaluate(time) : new Color(1f, 1f, 1f, 1f),
-                ParticleSystemGradientMode.TwoGradients => Color.Lerp(m_GradientMin != null ? m_GradientMin.Evaluate(time) : new Color(1f, 1f, 1f, 1f), m_GradientMax != null ? m_GradientMax.Evaluate(time) : new Color(1f, 1f, 1f, 1f), lerpFactor),
-                _ => m_ColorMax,
-            };
-            public Color Evaluate(float time) => Evaluate(time, 1f);
+            internal Color Evaluate(float time) => m_Mode != ParticleSystemGradientMode.Gradient ? m_ColorMax : m_GradientMax != null ? m_GradientMax.Evaluate(time) : new Color(1f, 1f, 1f, 1f);
         }
 
         [Serializable]
@@ -314,17 +267,13 @@ namespace UnityEngine
             public float startLifetime { get; set; }
             public float remainingLifetime { get; set; }
             public Vector3 startSize3D { get; set; }
-            public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             public Color startColor { get; set; }
             /// <summary>Degrees.</summary>
             public Vector3 rotation3D { get; set; }
-            public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0f, 0f, value); }
             public uint randomSeed { get; set; }
-            internal float Lerp { get; set; }
 
             /// <summary>The start size (no size-over-lifetime module exists in the stand-in).</summary>
             public Vector3 GetCurrentSize3D(ParticleSystem system) => startSize3D;
-            public float GetCurrentSize(ParticleSystem system) => startSize3D.x;
 
             /// <summary>Start colour times colour over lifetime (when enabled) at the particle's age. Unity returns Color32; Color here.</summary>
             public Color GetCurrentColor(ParticleSystem system)
@@ -332,7 +281,7 @@ namespace UnityEngine
                 var s = system ? system.m_Settings : null;
                 if (s == null || !s.colorEnabled) return startColor;
                 float age = startLifetime > 0f ? 1f - remainingLifetime / startLifetime : 1f;
-                return startColor * s.colorOverLifetime.Evaluate(age, Lerp);
+                return startColor * s.colorOverLifetime.Evaluate(age);
             }
         }
 
@@ -344,11 +293,9 @@ namespace UnityEngine
             Settings S => system.m_Settings;
             public float duration { get => S.duration; set => S.duration = value; }
             public bool loop { get => S.loop; set => S.loop = value; }
-            public bool playOnAwake { get => S.playOnAwake; set => S.playOnAwake = value; }
             public MinMaxCurve startDelay { get => S.startDelay; set => S.startDelay = value; }
             public MinMaxCurve startLifetime { get => S.startLifetime; set => S.startLifetime = value; }
             public MinMaxCurve startSpeed { get => S.startSpeed; set => S.startSpeed = value; }
-            public bool startSize3D { get => S.startSize3D; set => S.startSize3D = value; }
             /// <summary>As in Unity, startSize is the same curve as startSizeX.</summary>
             public MinMaxCurve startSize { get => S.startSizeX; set => S.startSizeX = value; }
             public MinMaxCurve startSizeX { get => S.startSizeX; set => S.startSizeX = value; }
@@ -357,8 +304,7 @@ namespace UnityEngine
             public float startSizeXMultiplier { get => S.startSizeX.Multiplier; set { var c = S.startSizeX; c.Multiplier = value; S.startSizeX = c; } }
             public float startSizeYMultiplier { get => S.startSizeY.Multiplier; set { var c = S.startSizeY; c.Multiplier = value; S.startSizeY = c; } }
             public bool startRotation3D { get => S.startRotation3D; set => S.startRotation3D = value; }
-            /// <summary>Radians, as in Unity; startRotation is the same curve as startRotationZ.</summary>
-            public MinMaxCurve startRotation { get => S.startRotationZ; set => S.startRotationZ = value; }
+            /// <summary>Radians, as in Unity.</summary>
             public MinMaxCurve startRotationX { get => S.startRotationX; set => S.startRotationX = value; }
             public MinMaxCurve startRotationY { get => S.startRotationY; set => S.startRotationY = value; }
             public MinMaxCurve startRotationZ { get => S.startRotationZ; set => S.startRotationZ = value; }
@@ -372,11 +318,8 @@ namespace UnityEngine
         {
             readonly ParticleSystem system;
             internal EmissionModule(ParticleSystem system) { this.system = system; }
-            public bool enabled { get => system.m_Settings.emissionEnabled; set => system.m_Settings.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => system.m_Settings.rateOverTime; set => system.m_Settings.rateOverTime = value; }
-            public int burstCount => system.m_Settings.bursts.Length;
             public void SetBursts(Burst[] bursts) => system.m_Settings.bursts = bursts == null ? new Burst[0] : (Burst[])bursts.Clone();
-            public int GetBursts(Burst[] bursts) { int n = Math.Min(bursts.Length, system.m_Settings.bursts.Length); Array.Copy(system.m_Settings.bursts, bursts, n); return n; }
         }
 
         public struct ShapeModule

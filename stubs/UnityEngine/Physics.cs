@@ -6,7 +6,7 @@ using StandIn;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum CollisionDetectionMode { ContinuousDynamic = 2 }
 
     public struct RaycastHit
     {
@@ -15,7 +15,6 @@ namespace UnityEngine
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
     }
 
     /// <summary>Base collider. Casts work in world space through the transform (scale taken roughly).</summary>
@@ -57,35 +56,29 @@ namespace UnityEngine
     public sealed class SphereCollider : Collider
     {
         [SerializeField] private float m_Radius = 0.5f;
-        [SerializeField] private Vector3 m_Center;
         public float radius { get => m_Radius; set => m_Radius = value; }
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        internal override void LocalBox(out Vector3 c, out Vector3 size) { c = m_Center; size = Vector3.one * (2f * m_Radius); }
+        internal override void LocalBox(out Vector3 c, out Vector3 size) { c = Vector3.zero; size = Vector3.one * (2f * m_Radius); }
         internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n) =>
-            RaySphere(o, d, transform.TransformPoint(m_Center), m_Radius * MaxScale, out t, out n);
+            RaySphere(o, d, transform.position, m_Radius * MaxScale, out t, out n);
     }
 
     public sealed class CapsuleCollider : Collider
     {
         [SerializeField] private float m_Radius = 0.5f, m_Height = 2f;
-        [SerializeField] private Vector3 m_Center;
-        [SerializeField] private int m_Direction = 1;
         public float radius { get => m_Radius; set => m_Radius = value; }
         public float height { get => m_Height; set => m_Height = value; }
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        /// <summary>Axis: 0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction { get => m_Direction; set => m_Direction = value; }
+        /// <summary>Along the local Y axis, centred on the transform.</summary>
         internal override void LocalBox(out Vector3 c, out Vector3 size)
         {
-            c = m_Center; size = Vector3.one * (2f * m_Radius);
-            size[Mathf.Clamp(m_Direction, 0, 2)] = Math.Max(m_Height, 2f * m_Radius);
+            c = Vector3.zero; size = Vector3.one * (2f * m_Radius);
+            size.y = Math.Max(m_Height, 2f * m_Radius);
         }
         internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
         {
             t = 0; n = Vector3.zero;
             float s = MaxScale, r = m_Radius * s;
-            Vector3 axis = transform.TransformDirection(m_Direction == 0 ? Vector3.right : m_Direction == 2 ? Vector3.forward : Vector3.up);
-            Vector3 c = transform.TransformPoint(m_Center);
+            Vector3 axis = transform.TransformDirection(Vector3.up);
+            Vector3 c = transform.position;
             float half = Math.Max(0f, m_Height * s * 0.5f - m_Radius * s);
             Vector3 a = c - axis * half, b = c + axis * half;
             if (DistanceToSegment(o, a, b) <= r) return false; // starts inside
@@ -121,15 +114,13 @@ namespace UnityEngine
     public sealed class BoxCollider : Collider
     {
         [SerializeField] private Vector3 m_Size = Vector3.one;
-        [SerializeField] private Vector3 m_Center;
         public Vector3 size { get => m_Size; set => m_Size = value; }
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        internal override void LocalBox(out Vector3 c, out Vector3 size) { c = m_Center; size = m_Size; }
+        internal override void LocalBox(out Vector3 c, out Vector3 size) { c = Vector3.zero; size = m_Size; }
         internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
         {
             t = 0; n = Vector3.zero;
             // Slab test in the box's local space (the ray parameter is shared by both spaces).
-            Vector3 lo = transform.InverseTransformPoint(o) - m_Center, ld = transform.InverseTransformVector(d);
+            Vector3 lo = transform.InverseTransformPoint(o), ld = transform.InverseTransformVector(d);
             float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity; int axis = -1; float sign = 0f;
             for (int i = 0; i < 3; i++)
             {
@@ -153,10 +144,8 @@ namespace UnityEngine
     {
         [SerializeField] private bool m_UseGravity = true;
         [SerializeField] private CollisionDetectionMode m_CollisionDetection;
-        [SerializeField] private Vector3 m_Velocity;
         public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
         public CollisionDetectionMode collisionDetectionMode { get => m_CollisionDetection; set => m_CollisionDetection = value; }
-        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
     }
 
     /// <summary>Queries against the enabled colliders of active GameObjects on the layers in the mask.</summary>

@@ -27,12 +27,10 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
         /// <summary>Unity would instantiate a per-renderer copy here; the stand-in returns the shared one.</summary>
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.properties.CopyFrom(block.properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block.properties.CopyFrom(properties?.properties);
 
-        /// <summary>World-space AABB of the renderer.</summary>
         public Bounds bounds => WorldBounds();
 
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
@@ -95,7 +93,7 @@ namespace UnityEngine
         internal override Bounds WorldBounds() => m_HasBounds || m_Mesh ? Through(m_RootBone ? m_RootBone : transform, localBounds) : base.WorldBounds();
     }
 
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
+    public enum LineTextureMode { Stretch = 0 }
 
     public sealed class LineRenderer : Renderer
     {
@@ -114,7 +112,6 @@ namespace UnityEngine
         }
         /// <summary>An index outside positionCount is ignored (Unity only logs it).</summary>
         public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < m_Positions.Count) m_Positions[index] = position; }
-        public Vector3 GetPosition(int index) => index >= 0 && index < m_Positions.Count ? m_Positions[index] : Vector3.zero;
         public bool useWorldSpace { get => m_UseWorldSpace; set => m_UseWorldSpace = value; }
         public bool loop { get => m_Loop; set => m_Loop = value; }
         public LineTextureMode textureMode { get => m_TextureMode; set => m_TextureMode = value; }

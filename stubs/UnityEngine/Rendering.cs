@@ -4,9 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
     /// <summary>Unity's blend factor values (used as material floats).</summary>
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
+    public enum BlendMode { One = 1, SrcAlpha = 5 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }
 
@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public bool isSupported => true;
 
-        /// <summary>Returns the shader with this name, or null when no such shader exists.</summary>
         public static Shader Find(string name)
         {
             if (name == null) return null;
@@ -97,11 +96,9 @@ namespace UnityEngine
         /// <summary>An unset "_Color" reads as white, any other unset colour as clear.</summary>
         public Color GetColor(string name) => properties.colors.TryGetValue(name, out var v) ? v : name == "_Color" ? new Color(1f, 1f, 1f, 1f) : new Color(0f, 0f, 0f, 0f);
         public void SetVector(string name, Vector4 value) => properties.vectors[name] = value;
-        public Vector4 GetVector(string name) => properties.vectors.TryGetValue(name, out var v) ? v : new Vector4(0f, 0f, 0f, 0f);
         public void SetTexture(string name, Texture value) => properties.textures[name] = value;
         public Texture GetTexture(string name) => properties.textures.TryGetValue(name, out var v) ? v : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
     }
 
     /// <summary>Per-renderer overrides of material values.</summary>
@@ -109,16 +106,13 @@ namespace UnityEngine
     {
         internal readonly PropertyTable properties = new PropertyTable();
 
-        public void Clear() => properties.Clear();
         public void SetFloat(string name, float value) => properties.floats[name] = value;
-        public float GetFloat(string name) => properties.floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetColor(string name, Color value) => properties.colors[name] = value;
-        public Color GetColor(string name) => properties.colors.TryGetValue(name, out var v) ? v : new Color(0f, 0f, 0f, 0f);
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
 
     public class Texture : Object
     {
@@ -145,10 +139,7 @@ namespace UnityEngine
         /// <summary>A 4x4 white texture shared by everyone.</summary>
         public static Texture2D whiteTexture => white ? white : white = new Texture2D(4, 4) { name = "UnityWhite" };
 
-        /// <summary>
-        /// Reads the image's size from a PNG's IHDR header (the stand-in keeps no pixels) and returns true; returns
-        /// false and leaves the texture unchanged when the bytes are not a PNG.
-        /// </summary>
+        /// <summary>Reads the size from a PNG's IHDR header (no pixels are kept); false for other bytes.</summary>
         public bool LoadImage(byte[] data) => LoadImage(data, false);
 
         public bool LoadImage(byte[] data, bool markNonReadable)
@@ -193,7 +184,6 @@ namespace UnityEngine
 
         public Rendering.IndexFormat indexFormat { get; set; } = Rendering.IndexFormat.UInt16;
         public Bounds bounds { get; set; }
-        public int vertexCount => vertexArray.Length;
         /// <summary>Arrays are copied in and out, as Unity does.</summary>
         public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set => vertexArray = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])normalArray.Clone(); set => normalArray = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
@@ -255,7 +245,5 @@ namespace UnityEngine
     {
         [SerializeField] Mesh m_Mesh;
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        /// <summary>Unity gives the filter its own copy on first access; the stand-in shares the mesh (no caller edits it).</summary>
-        public Mesh mesh { get => m_Mesh; set => m_Mesh = value; }
     }
 }
