@@ -148,6 +148,7 @@ namespace SennaRelicCannon.Tests
             Assert.True(side.HasBuff(RoR2Content.Buffs.Entangle));
             Assert.True(side.healthComponent.health < side.healthComponent.fullHealth);
             Assert.False(far.HasBuff(RoR2Content.Buffs.Entangle));
+            Assert.Empty(Engine.Exceptions);
         }
 
         [Fact]
@@ -335,15 +336,28 @@ namespace SennaRelicCannon.Tests
         }
 
         [Fact]
-        public void ProbesReportAnimationSocketsAndEffects()
+        public void AnimationAirPoseGroundingAndEffectsFollowTheBody()
         {
-            Run();
-            string spatial = Command("senna_spatial_probe", 9f);
-            foreach (string check in new[] { "sphere=True", "Eprojection=True", "Rsync=True" }) Assert.Contains(check, spatial);
-            Assert.Contains("skinned=4", Command("senna_missile_probe", 0.5f));
-            Assert.Contains("air=True context=0", Command("senna_jump_probe", 0.2f));
-            Assert.Contains("cachedLocator=True", Command("senna_fit_probe", 0.1f));
-            Assert.Contains("SENNA_ANIM", Command("senna_diagnostics"));
+            CharacterBody senna = Run(monsters: 0);
+            Transform model = senna.modelLocator.modelTransform;
+            var animation = model.GetComponent<SennaAnimation>();
+            Engine.Step(0.5f);
+            Assert.Contains("air=False context=0 base=Idle", animation.MotionStatus);
+            Assert.Equal(0.1f, model.GetComponentsInChildren<Transform>().First(t => t.name == "L_Foot").position.y, 2);
+            senna.skillLocator.primary.ExecuteIfReady();
+            Engine.Step(0.2f);
+            Assert.Contains("base=Attack", animation.MotionStatus);
+            Assert.True(senna.modelLocator.modelAnimator.GetCurrentAnimatorStateInfo(0).IsName("Attack"));
+            Engine.Step(1.5f);
+            senna.characterMotor.Motor.ForceUnground(0.1f);
+            senna.characterMotor.velocity = Vector3.up * senna.jumpPower;
+            Engine.Step(0.12f);
+            Assert.Contains("air=True context=0 base=Idle", animation.MotionStatus);
+            senna.GetComponent<SennaController>().GainSoul(senna.corePosition + Vector3.forward * 4f);
+            Engine.Step(0.1f);
+            Assert.Single(Object.FindObjectsOfType<SennaVfx>(), v => v.kind == "Soul");
+            Engine.Step(5f);
+            Assert.DoesNotContain(Object.FindObjectsOfType<SennaVfx>(), v => v.kind == "Soul");
             Assert.Empty(Engine.Exceptions);
         }
 
