@@ -7,19 +7,11 @@ namespace R2API
 {
     public static class PrefabAPI
     {
-        private static GameObject holder;
-
         /// <summary>The clone sits under a kept inactive holder, so its components do not wake: it is a prefab.</summary>
         public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true)
         {
             if (!g) throw new ArgumentNullException(nameof(g));
-            if (!holder)
-            {
-                holder = new GameObject("PrefabAPI clone holder");
-                holder.SetActive(false);
-                UnityEngine.Object.DontDestroyOnLoad(holder);
-            }
-            GameObject clone = UnityEngine.Object.Instantiate(g, holder.transform);
+            GameObject clone = UnityEngine.Object.Instantiate(g, StandIn.Engine.Prefabs);
             clone.name = nameToSet;
             if (registerNetwork && clone.GetComponent<NetworkIdentity>()) RegisterNetworkPrefab(clone);
             return clone;

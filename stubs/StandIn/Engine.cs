@@ -24,6 +24,17 @@ namespace StandIn
         private enum Phase { Idle, Fixed, Update, Coroutines, Late, EndOfFrame, Destroy }
         private static Phase phase = Phase.Idle;
 
+        private static GameObject prefabs;
+        /// <summary>A kept, inactive object: prefabs (bundle assets, R2API clones, the game's content) live under it and never wake.</summary>
+        internal static Transform Prefabs
+        {
+            get
+            {
+                if (!prefabs) { prefabs = new GameObject("StandIn prefabs"); prefabs.SetActive(false); Object.DontDestroyOnLoad(prefabs); }
+                return prefabs.transform;
+            }
+        }
+
         internal static float FrameTime => (float)(frameCount * FrameDelta);
         internal static float FixedTime => (float)(fixedCount * FixedDelta);
 

@@ -27,7 +27,6 @@ namespace UnityEngine
         readonly Dictionary<string, JsonElement> entries = new Dictionary<string, JsonElement>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         readonly HashSet<string> building = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        GameObject holder;
 
         AssetBundle() { }
 
@@ -131,14 +130,8 @@ namespace UnityEngine
                 }
                 case "GameObject":
                 {
-                    if (!holder)
-                    {
-                        holder = new GameObject("AssetBundlePrefabs");
-                        holder.SetActive(false);
-                        DontDestroyOnLoad(holder);
-                    }
                     var nodes = new List<(GameObject, JsonElement)>();
-                    var root = Node(e.GetProperty("object"), holder.transform, nodes);
+                    var root = Node(e.GetProperty("object"), StandIn.Engine.Prefabs, nodes);
                     foreach (var (go, node) in nodes) Components(go, node, root);
                     return root;
                 }
