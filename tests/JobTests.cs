@@ -36,9 +36,15 @@ namespace SennaRelicCannon.Tests
             Run();
             Plugin.RegisterSurvivor(null);
             FieldInfo done = typeof(Plugin).GetField("survivorInitialized", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo ready = typeof(Plugin).GetField("itemReady", BindingFlags.NonPublic | BindingFlags.Static);
             done.SetValue(null, false);
-            try { Assert.Contains("before item catalogs", Assert.Throws<System.InvalidOperationException>(() => Plugin.RegisterSurvivor(null)).Message); }
-            finally { done.SetValue(null, true); }
+            try
+            {
+                Assert.Contains("before item catalogs", Assert.Throws<System.InvalidOperationException>(() => Plugin.RegisterSurvivor(null)).Message);
+                ready.SetValue(null, false);
+                Assert.Contains("first error above", Assert.Throws<System.InvalidOperationException>(() => Plugin.RegisterSurvivor(null)).Message);
+            }
+            finally { done.SetValue(null, true); ready.SetValue(null, true); }
         }
 
         [Fact]
