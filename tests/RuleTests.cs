@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.IO;
+using HarmonyLib;
 using Xunit;
 
 namespace SennaRelicCannon.Tests
@@ -108,6 +110,33 @@ namespace SennaRelicCannon.Tests
             Assert.False(Rules.PlayAnimationSound(true, "x_Homeguard3D_loop"));
             Assert.True(Rules.PlayAnimationSound(false, "x_Homeguard3D_loop"));
             Assert.False(Rules.ProtectCannon(true, 3, -1));
+        }
+
+        private static byte[] mesh;
+        private static bool FakeMesh(string name, ref Stream __result)
+        {
+            if (name != "Original.mesh") return true;
+            __result = new MemoryStream(mesh);
+            return false;
+        }
+
+        [Fact]
+        public void OriginalCannonRejectsAWrongHeaderAndBadCounts()
+        {
+            _ = Game.BootLog;
+            var harmony = new Harmony("tests.mesh");
+            harmony.Patch(AccessTools.Method(typeof(Assets), "Resource"), prefix: new HarmonyMethod(typeof(RuleTests), nameof(FakeMesh)));
+            try
+            {
+                foreach (var (header, vertices, indices, message) in new[] { (0x31435254u, 3, 3, "Original mesh format"), (0x31435253u, 0, 3, "Mesh counts"), (0x31435253u, 3, 300001, "Mesh counts") })
+                {
+                    var bytes = new MemoryStream();
+                    using (var writer = new BinaryWriter(bytes)) { writer.Write(header); writer.Write(vertices); writer.Write(indices); }
+                    mesh = bytes.ToArray();
+                    Assert.Equal(message, Assert.Throws<InvalidDataException>(() => Assets.OriginalCannon()).Message);
+                }
+            }
+            finally { harmony.UnpatchAll("tests.mesh"); }
         }
 
         [Fact]
