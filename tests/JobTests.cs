@@ -54,12 +54,19 @@ namespace SennaRelicCannon.Tests
             CharacterBody near = Monster(0, 10, boss: true), far = Monster(0, 80, boss: true);
             Kill(far); Kill(near); Engine.Step(0.3f);
             Assert.Equal(1, Souls(senna));
+            CharacterBody elite = Monster(0, 12);
+            elite.isElite = true;
+            Kill(elite); Engine.Step(0.3f);
+            Assert.Equal(2, Souls(senna));
             CharacterBody victim = Monster(0, 5);
+            Hit(senna, victim);
+            Assert.True(senna.HasBuff(Plugin.Haste));
+            Assert.Equal(victim.healthComponent.fullHealth - 1.15f, victim.healthComponent.health, 3);
+            Engine.Step(1f); Hit(senna, victim); Engine.Step(0.3f);
+            Assert.Equal(3, Souls(senna));
             Hit(senna, victim); Engine.Step(1f); Hit(senna, victim); Engine.Step(0.3f);
-            Assert.Equal(2, Souls(senna));
-            Hit(senna, victim); Engine.Step(1f); Hit(senna, victim); Engine.Step(0.3f);
-            Assert.Equal(2, Souls(senna));
-            Assert.Contains("souls=2", Command("senna_souls"));
+            Assert.Equal(3, Souls(senna));
+            Assert.Contains("souls=3", Command("senna_souls"));
         }
 
         [Fact]
@@ -80,6 +87,11 @@ namespace SennaRelicCannon.Tests
             Assert.Equal(speed * 1.2f * 0.8f, senna.moveSpeed, 3);
             senna.AddTimedBuff(Plugin.MistSpeed, 5f); senna.AddTimedBuff(Plugin.Haste, 5f);
             Assert.Equal(speed * 1.25f * 1.1f * 0.8f, senna.moveSpeed, 3);
+            senna.baseCrit = 150f; senna.RecalculateStats();
+            senna.healthComponent.TakeDamage(new DamageInfo { damage = 50f, procCoefficient = 0f, position = senna.corePosition });
+            float hurt = senna.healthComponent.health;
+            Hit(senna, Monster(0, 5), 10f);
+            Assert.Equal(hurt + 10f * 0.35f, senna.healthComponent.health, 3);
         }
 
         [Fact]
