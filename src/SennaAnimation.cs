@@ -132,7 +132,7 @@ internal sealed class SennaAnimation(): MonoBehaviour
         var skin = animator.name.IndexOf("TrueDamage", StringComparison.OrdinalIgnoreCase) >= 0 ? "TrueDamage" : "Base";
         var motion = SennaParticles.Motion(skin, current);
         if (motion == null) return;
-        var now = state.normalizedTime;
+        var now = state.loop ? state.normalizedTime % 1f : state.normalizedTime;
         // A new state, or time going back by more than a quarter cycle (a loop wrap or restart),
         // rewinds to the first event so looping clips fire again.
         if (timelineState != current || now < timelineTime - .25f) { timelineState = current; nextEvent = 0; }

@@ -76,7 +76,7 @@ namespace SennaRelicCannon
                     mixer = new MixingSampleProvider(WaveFormat.CreateIeeeFloatWaveFormat(44100, 2)) { ReadFully = true };
                     volume = new VolumeSampleProvider(mixer);
                     output = new WaveOutEvent { DesiredLatency = 80, NumberOfBuffers = 3 };
-                    output.Init(volume); output.Play();
+                    try { output.Init(volume); output.Play(); } catch { output.Dispose(); output = null; throw; }
                     Plugin.Log.LogInfo("Senna original SFX: native Windows mixer started (Unity audio is disabled by RoR2).");
                 }
                 // A skin with no own file falls back to the Base file, which is then cached under

@@ -85,7 +85,7 @@ namespace SennaRelicCannon
                 // Detonates after its delay, or early once the target dies or is destroyed.
                 if (now >= r.Time || !r.Target || !r.Target.alive)
                 {
-                    foreach (CharacterBody other in Enemies())
+                    foreach (CharacterBody other in Enemies().ToArray())
                         if ((other.corePosition - r.Position).sqrMagnitude <= r.Radius * r.Radius)
                         {
                             // Every enemy within the radius is entangled, including the original

@@ -262,7 +262,7 @@ namespace SennaRelicCannon {
             float localScale = beam ? system.emitters.Where(e => e.primitive.Contains("Trail")).Max(e => Mathf.Abs(e.scale[0]) * 0.01f) : 1;
             if (beam) copy.AddComponent<SennaParticleBeamTravel>().direction = direction;
             for (int i = 0; i < system.emitters.Length; i += 1) {
-                var definition = system.emitters[i]; if (definition.disabled) continue;
+                var definition = system.emitters[i]; if (definition.disabled) { copy.transform.Find("Emitter_" + i).gameObject.SetActive(false); continue; }
                 // Stopped and cleared so prefab emission does not start before the emitter is
                 // configured.
                 var t = copy.transform.Find("Emitter_" + i); var ps = t.GetComponent<ParticleSystem>(); ps.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);

@@ -114,7 +114,7 @@ namespace SennaRelicCannon
                 }
                 // Mathf.Clamp passes NaN through, so a zero reference height still reaches this
                 // check.
-                if (float.IsNaN(proportions[skin]) || referenceHeight < 0.5f) throw new InvalidOperationException("Invalid item reference pose");
+                if (float.IsNaN(proportions[skin]) || referenceHeight < 0.5f) { DestroyImmediate(current); DestroyImmediate(referenceDisplay); throw new InvalidOperationException("Invalid item reference pose"); }
                 Plugin.Log.LogInfo($"Senna item calibration {skins[skin].name}: {count} sockets; scale={proportions[skin]:F3}; grounded Commando reference");
                 DestroyImmediate(current);
             }

@@ -234,7 +234,7 @@ namespace SennaRelicCannon
         {
             CharacterBody body = args.senderBody;
             if (!SennaSurvivor.IsSenna(body)) return;
-            var target = CharacterBody.readOnlyInstancesList.FirstOrDefault(b => b && b != body && b.teamComponent && b.teamComponent.teamIndex == TeamIndex.Monster);
+            var target = CharacterBody.readOnlyInstancesList.Where(b => b && b != body && b.teamComponent && b.teamComponent.teamIndex == TeamIndex.Monster).OrderBy(b => (b.corePosition - body.corePosition).sqrMagnitude).FirstOrDefault();
             Vector3 center = target ? target.corePosition : body.corePosition + body.inputBank.aimDirection * 5f;
             SennaEffects.Emit(body, "Root", center, center, 12f, null);
         }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -156,15 +157,24 @@ namespace SennaRelicCannon.Tests
         public void WProjectileRootsEnemiesNearItsTarget()
         {
             CharacterBody senna = Run(monsters: 0);
-            CharacterBody target = Monster(0, 15), side = Monster(6, 15), far = Monster(30, 15);
-            Assert.True(senna.skillLocator.secondary.ExecuteIfReady());
-            Engine.Step(0.7f);
-            Assert.True(target.healthComponent.health < target.healthComponent.fullHealth);
-            Assert.False(side.HasBuff(RoR2Content.Buffs.Entangle));
-            Engine.Step(1f);
+            CharacterBody target = Monster(0, 15), side = Monster(6, 15), far = Monster(30, 15), last = Monster(-6, 15);
+            // The splash kills the last enemy, whose death summons a new body.
+            last.healthComponent.health = 1f;
+            System.Action<DamageReport> summon = report => Host.SpawnMonster(new Vector3(60f, 0f, 15f));
+            GlobalEventManager.onCharacterDeathServer += summon;
+            try
+            {
+                Assert.True(senna.skillLocator.secondary.ExecuteIfReady());
+                Engine.Step(0.7f);
+                Assert.True(target.healthComponent.health < target.healthComponent.fullHealth);
+                Assert.False(side.HasBuff(RoR2Content.Buffs.Entangle));
+                Engine.Step(1f);
+            }
+            finally { GlobalEventManager.onCharacterDeathServer -= summon; }
             Assert.True(target.HasBuff(RoR2Content.Buffs.Entangle));
             Assert.True(side.HasBuff(RoR2Content.Buffs.Entangle));
             Assert.True(side.healthComponent.health < side.healthComponent.fullHealth);
+            Assert.False(last.healthComponent.alive);
             Assert.False(far.HasBuff(RoR2Content.Buffs.Entangle));
             Assert.Empty(Engine.Exceptions);
         }
@@ -361,6 +371,11 @@ namespace SennaRelicCannon.Tests
             var animation = model.GetComponent<SennaAnimation>();
             Engine.Step(0.5f);
             Assert.Contains("air=False context=0 base=Idle", animation.MotionStatus);
+            // The looping Idle (2 s) fires its timeline event on every cycle.
+            var motions = (Dictionary<string, OriginalMotion>)typeof(SennaParticles).GetField("motions", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            motions["Base/Idle"] = new OriginalMotion { skin = "Base", state = "Idle", frames = 60f, events = new[] { new OriginalMotionEvent { frame = 30f, sound = "Play_sfx_Senna_IdleProbe" } } };
+            try { Assert.Equal(3, Capture(() => Engine.Step(6f)).Split("BaseEvent_IdleProbe").Length - 1); }
+            finally { motions.Remove("Base/Idle"); }
             Assert.Equal(0.1f, model.GetComponentsInChildren<Transform>().First(t => t.name == "L_Foot").position.y, 2);
             senna.skillLocator.primary.ExecuteIfReady();
             Engine.Step(0.2f);

@@ -8,6 +8,8 @@ namespace UnityEngine
     {
         /// <summary>Length in seconds (settable in the stand-in, where content is built in code).</summary>
         public float length { get; set; } = 1f;
+        /// <summary>Settable in the stand-in, where content is built in code.</summary>
+        public bool isLooping { get; set; }
         public AnimationClip() { name = ""; }
         /// <summary>No pose data exists in the stand-in, so sampling changes nothing.</summary>
         public void SampleAnimation(GameObject go, float time) { }
@@ -33,6 +35,8 @@ namespace UnityEngine
         public int shortNameHash { get; internal set; }
         public float normalizedTime { get; internal set; }
         public float length { get; internal set; }
+        /// <summary>The clip loops; normalizedTime keeps rising past 1 either way, as in Unity.</summary>
+        public bool loop { get; internal set; }
         /// <summary>Matches the state's short name (or a "Layer.name" path ending in it).</summary>
         public bool IsName(string name) => shortName != null && name != null && (name == shortName || name.EndsWith("." + shortName, StringComparison.Ordinal));
     }
@@ -170,7 +174,7 @@ namespace UnityEngine
         AnimatorStateInfo Info(int state, float time)
         {
             string shortName = ShortName(m_Controller.Clips[state]);
-            return new AnimatorStateInfo { shortName = shortName, shortNameHash = StringToHash(shortName), normalizedTime = time, length = Length(state) };
+            return new AnimatorStateInfo { shortName = shortName, shortNameHash = StringToHash(shortName), normalizedTime = time, length = Length(state), loop = m_Controller.Clips[state].isLooping };
         }
 
         public bool IsInTransition(int layerIndex) => ValidLayer(layerIndex) && layers[layerIndex].next >= 0;

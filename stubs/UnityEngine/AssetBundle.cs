@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: AssetBundle reading the stand-in's JSON bundle format (prefabs, textures, shaders, materials, meshes, animator controllers, text assets), and TextAsset.
 // Format: {"assets": {"<asset path>": {"type": T, ...}}}, T one of Texture2D (width, height), Shader (name), Material (shader
 // name, texture path, color [r,g,b,a], floats {}), Mesh (vertices [[x,y,z]..], triangles), TextAsset (text: any JSON value, a
-// string giving its contents), AnimatorController (layers, clips [{name, length}]) and GameObject (object: a node {name, active,
+// string giving its contents), AnimatorController (layers, clips [{name, length, loop}]) and GameObject (object: a node {name, active,
 // layer, position, rotation in Euler degrees, scale, components, children}). Components: SkinnedMeshRenderer (mesh, materials,
 // bones and rootBone by transform name), MeshFilter (mesh), MeshRenderer (materials), Animator (controller), ParticleSystem
 // (main {duration, loop, startLifetime, startSpeed, startSize, startDelay, maxParticles, simulationSpace}, emission
@@ -125,7 +125,7 @@ namespace UnityEngine
                 {
                     var clips = new List<AnimationClip>();
                     if (e.TryGetProperty("clips", out var list))
-                        foreach (var c in list.EnumerateArray()) clips.Add(new AnimationClip { name = Str(c, "name") ?? "", length = Float(c, "length", 1f) });
+                        foreach (var c in list.EnumerateArray()) clips.Add(new AnimationClip { name = Str(c, "name") ?? "", length = Float(c, "length", 1f), isLooping = c.TryGetProperty("loop", out var loop) && loop.GetBoolean() });
                     return new RuntimeAnimatorController { name = name, animationClips = clips.ToArray(), layerCount = Math.Max(1, Int(e, "layers", 1)) };
                 }
                 case "GameObject":
