@@ -99,10 +99,10 @@ public abstract class SennaCast: BaseSkillState
             {
                 if (Ability == 0)
                 {
-                    var origin = SennaEffects.AimFromMuzzle(base.characterBody, base.GetAimRay(), 60f + Rules.RangeBonus(base.characterBody.GetBuffCount(Plugin.Souls), Plugin.Count(base.characterBody)));
-                    new BulletAttack { owner = gameObject, weapon = gameObject, origin = origin.origin, aimVector = origin.direction, maxDistance = 60f, radius = .35f, damage = damageStat * 2.5f, procCoefficient = 1f, isCrit = base.RollCrit(), bulletCount = 1, minSpread = 0f, maxSpread = 0f, force = 80f, hitEffectPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/ImpactEffects/HitsparkCommando") }.Fire();
+                    var muzzleAim = SennaEffects.AimFromMuzzle(base.characterBody, base.GetAimRay(), 60f + Rules.RangeBonus(base.characterBody.GetBuffCount(Plugin.Souls), Plugin.Count(base.characterBody)));
+                    new BulletAttack { owner = gameObject, weapon = gameObject, origin = muzzleAim.origin, aimVector = muzzleAim.direction, maxDistance = 60f, radius = .35f, damage = damageStat * 2.5f, procCoefficient = 1f, isCrit = base.RollCrit(), bulletCount = 1, minSpread = 0f, maxSpread = 0f, force = 80f, hitEffectPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/ImpactEffects/HitsparkCommando") }.Fire();
                     if (piercing) c?.CastNative(1);
-                    else SennaEffects.Emit(base.characterBody, "Attack", origin.origin, SennaEffects.TargetPoint(base.characterBody, origin, 60f + Rules.RangeBonus(base.characterBody.GetBuffCount(Plugin.Souls), Plugin.Count(base.characterBody))), .5f);
+                    else SennaEffects.Emit(base.characterBody, "Attack", muzzleAim.origin, SennaEffects.TargetPoint(base.characterBody, muzzleAim, 60f + Rules.RangeBonus(base.characterBody.GetBuffCount(Plugin.Souls), Plugin.Count(base.characterBody))), .5f);
                 }
                 else c?.CastNative(Ability, Ability == 4 ? castAim : null);
             }

@@ -135,13 +135,13 @@ namespace SennaRelicCannon
         internal static GameObject Pickup(GameObject original)
         {
             // Instantiated under Storage, so the copy starts inactive like the original.
-            GameObject scrapper = UnityEngine.Object.Instantiate(original, Storage);
-            scrapper.name = "SennaRelicCannon_Pickup";
+            GameObject pickup = UnityEngine.Object.Instantiate(original, Storage);
+            pickup.name = "SennaRelicCannon_Pickup";
             // Child 0 is the mesh object OriginalCannon creates.
-            Transform model = scrapper.transform.GetChild(0);
+            Transform model = pickup.transform.GetChild(0);
             model.localPosition = new Vector3(0, -0.1f, -0.8f);
             model.localScale = Vector3.one * 0.6f;
-            return scrapper;
+            return pickup;
         }
 
         /// <summary>Empty: RelicEffect picks its shape from <paramref name="soul"/>.</summary>

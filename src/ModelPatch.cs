@@ -104,11 +104,11 @@ sealed class WeaponVisual : MonoBehaviour
         if (Mathf.Abs(Vector3.Dot(barrelDirection.normalized, upHint)) > 0.98f) upHint = referenceRoot.forward;
         instance.transform.localRotation = Quaternion.Inverse(referenceHand.rotation) * Quaternion.LookRotation(barrelDirection, upHint);
         Plugin.Log.LogInfo($"Senna grip on {body.name}: socket={hand.name}, muzzle={referenceMuzzle?.name}, local forward={referenceHand.InverseTransformDirection(barrelDirection.normalized)}, local rotation={instance.transform.localEulerAngles}.");
-        var parent = referenceHand.lossyScale;
+        var handScale = referenceHand.lossyScale;
         // Radius 1 gives 0.75 world units; radius 3 clamps to 2.5, giving 1.875.
         float targetWorld = 0.75f * Mathf.Clamp(body.radius, 0.8f, 2.5f);
         // Divides by the hand's world scale; 0.001 guards against zero scale.
-        instance.transform.localScale = new Vector3(targetWorld / Mathf.Max(0.001f, Mathf.Abs(parent.x)), targetWorld / Mathf.Max(0.001f, Mathf.Abs(parent.y)), targetWorld / Mathf.Max(0.001f, Mathf.Abs(parent.z)));
+        instance.transform.localScale = new Vector3(targetWorld / Mathf.Max(0.001f, Mathf.Abs(handScale.x)), targetWorld / Mathf.Max(0.001f, Mathf.Abs(handScale.y)), targetWorld / Mathf.Max(0.001f, Mathf.Abs(handScale.z)));
         model.AddCustomDisplayPrefab(instance, Plugin.HeldPrefab);
     }
     void Restore()

@@ -44,13 +44,13 @@ namespace SennaRelicCannon
             // The side is left when the name ends in "l" or contains "left", otherwise right. The
             // first matching rule wins, so "muzzle" must be tested before "weapon". Names that
             // match nothing map to Chest.
-            string n = name.ToLowerInvariant(), L = n.EndsWith("l") || n.Contains("left") ? "L_" : "R_";
+            string n = name.ToLowerInvariant(), side = n.EndsWith("l") || n.Contains("left") ? "L_" : "R_";
             if (n == "root") return "";
             if (n.Contains("muzzle")) return "Buffbone_Glb_Weapon_1_end";
             if (n.Contains("weapon") || n.StartsWith("gun")) return "Buffbone_Glb_Weapon_1";
             if (n.Contains("head") || n.Contains("neck")) return "Head";
-            if (n.Contains("hand")) return L + "Hand"; if (n.Contains("lowerarm") || n.Contains("elbow")) return L + "Elbow"; if (n.Contains("upperarm") || n.Contains("shoulder")) return L + "Shoulder";
-            if (n.Contains("foot") || n.Contains("toe")) return L + "Foot"; if (n.Contains("calf") || n.Contains("lowerleg")) return L + "KneeUpper"; if (n.Contains("thigh") || n.Contains("upperleg")) return L + "Hip";
+            if (n.Contains("hand")) return side + "Hand"; if (n.Contains("lowerarm") || n.Contains("elbow")) return side + "Elbow"; if (n.Contains("upperarm") || n.Contains("shoulder")) return side + "Shoulder";
+            if (n.Contains("foot") || n.Contains("toe")) return side + "Foot"; if (n.Contains("calf") || n.Contains("lowerleg")) return side + "KneeUpper"; if (n.Contains("thigh") || n.Contains("upperleg")) return side + "Hip";
             if (n.Contains("pelvis") || n.Contains("hip") || n == "stomach") return "Pelvis"; return "Chest";
         }
         /// <summary>

@@ -81,11 +81,11 @@ namespace SennaRelicCannon
                 float shin = Context == 0 ? 38 : Context == 1 ? (i == 0 ? 55 : 30) : (i == 0 ? 70 : 35);
                 // The thigh points down, tilted forward by its angle, and the shin is tilted
                 // backward. Index 0 is the left leg.
-                Vector3 t = (-up * Mathf.Cos(thigh * Mathf.Deg2Rad) + forward * Mathf.Sin(thigh * Mathf.Deg2Rad));
+                Vector3 thighDirection = (-up * Mathf.Cos(thigh * Mathf.Deg2Rad) + forward * Mathf.Sin(thigh * Mathf.Deg2Rad));
                 // Turns the current bone segment onto the target direction, blended by weight.
-                hips[i].rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(knees[i].position - hips[i].position, t), weight) * hips[i].rotation;
-                Vector3 c = (-up * Mathf.Cos(shin * Mathf.Deg2Rad) - forward * Mathf.Sin(shin * Mathf.Deg2Rad));
-                knees[i].rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(feet[i].position - knees[i].position, c), weight) * knees[i].rotation;
+                hips[i].rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(knees[i].position - hips[i].position, thighDirection), weight) * hips[i].rotation;
+                Vector3 shinDirection = (-up * Mathf.Cos(shin * Mathf.Deg2Rad) - forward * Mathf.Sin(shin * Mathf.Deg2Rad));
+                knees[i].rotation = Quaternion.Slerp(Quaternion.identity, Quaternion.FromToRotation(feet[i].position - knees[i].position, shinDirection), weight) * knees[i].rotation;
             }
         }
     }

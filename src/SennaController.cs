@@ -149,7 +149,7 @@ namespace SennaRelicCannon
                     body.AddTimedBuff(Plugin.MistSpeed, 8f); SennaEffects.Emit(body, "E", body.corePosition, body.footPosition + Vector3.up * 0.1f, 12f); break;
                 // Every living ally, at any distance, gets a barrier of 15% of full combined
                 // health times power.
-                case 4: FireBeam(2000f, 8f, 8f * power, false, capturedAim); foreach (CharacterBody ally in Allies()) { ally.healthComponent.AddBarrier(ally.healthComponent.fullCombinedHealth * 0.15f * power); SennaEffects.Emit(body, "Shield", ally.corePosition, ally.corePosition, color: ally); } break;
+                case 4: FireBeam(2000f, 8f, 8f * power, false, capturedAim); foreach (CharacterBody ally in Allies()) { ally.healthComponent.AddBarrier(ally.healthComponent.fullCombinedHealth * 0.15f * power); SennaEffects.Emit(body, "Shield", ally.corePosition, ally.corePosition, follow: ally); } break;
             }
         }
         internal void ScheduleRoot(HealthComponent target, Vector3 position)
@@ -192,7 +192,7 @@ namespace SennaRelicCannon
             int stacks = Plugin.Count(body); if (stacks <= 0) return; float now = Time.fixedTime; float p = Mathf.Clamp01(report.damageInfo.procCoefficient);
             BreakVeil(); body.AddTimedBuff(Plugin.Haste, 0.5f);
             if (SennaSurvivor.IsSenna(body) && (!report.damageInfo.inflictor || !report.damageInfo.inflictor.GetComponent<ProjectileController>()))
-                SennaEffects.Emit(body, "AttackHit", report.damageInfo.position, report.damageInfo.position, color: report.victimBody);
+                SennaEffects.Emit(body, "AttackHit", report.damageInfo.position, report.damageInfo.position, follow: report.victimBody);
             Deal(report.victim, Rules.HitBonus(report.damageDealt, p, stacks), report.damageInfo.position);
             // Lifesteal scales with the clamped proc coefficient.
             float heal = report.damageDealt * Rules.Lifesteal(body.crit) * p; if (heal > 0) body.healthComponent.Heal(heal, default(ProcChainMask), true);
@@ -234,7 +234,7 @@ namespace SennaRelicCannon
                 Deal(other.healthComponent, body.damage * coefficient, other.corePosition);
                 if (senna) SennaEffects.Emit(
                     body, heal ? "QHit" : "RHit", other.corePosition,
-                    other.corePosition, color: other);
+                    other.corePosition, follow: other);
                 if (heal) other.AddTimedBuff(Plugin.Slow, 2f);
             }
             if (heal)
@@ -247,7 +247,7 @@ namespace SennaRelicCannon
                         ally.healthComponent.Heal(ally.healthComponent.fullHealth * 0.05f * Rules.Power(Plugin.Count(body)), default(ProcChainMask), true);
                         if (senna) SennaEffects.Emit(
                             body, "QHeal", ally.corePosition,
-                            ally.corePosition, color: ally);
+                            ally.corePosition, follow: ally);
                     }
                 }
             if (senna)

@@ -76,12 +76,12 @@ namespace SennaRelicCannon
             material.renderQueue = 3100;
             return material;
         }
-        internal static void Emit(CharacterBody body, string kind, Vector3 start, Vector3 end, float width = 1f, CharacterBody color = null)
+        internal static void Emit(CharacterBody body, string kind, Vector3 start, Vector3 end, float width = 1f, CharacterBody follow = null)
         {
             // Only the server emits. The skin always comes from the caster, even when the effect
             // follows another body.
             if (!NetworkServer.active) return;
-            SennaNetwork.SendEffect(Skin(body), kind, color ? color : body, start, end, width);
+            SennaNetwork.SendEffect(Skin(body), kind, follow ? follow : body, start, end, width);
         }
 
         internal static void Local(string skin, string kind, GameObject owner, Vector3 start, Vector3 end, float width)
@@ -130,14 +130,14 @@ namespace SennaRelicCannon
             GameObject mist = new GameObject("SennaSkinMist");
             mist.transform.SetParent(parent, false);
             // The looping mist sound belongs to this component. Play may return null.
-            mist.AddComponent<SennaOwnedMaterial>().sound = SennaAudio.Play(Skin(body), "Event_SennaE_OnBuffActivate", body.corePosition, true);
+            mist.AddComponent<SennaOwnedSound>().sound = SennaAudio.Play(Skin(body), "Event_SennaE_OnBuffActivate", body.corePosition, true);
             SennaSpatialVfx.GroundMist(mist, body, Skin(body));
             return mist;
         }
     }
 
     /// <summary>Owns a looping SFX voice and stops it when disabled or destroyed.</summary>
-    internal sealed class SennaOwnedMaterial : MonoBehaviour
+    internal sealed class SennaOwnedSound : MonoBehaviour
     {
         internal System.IDisposable sound;
         /// <summary>

@@ -37,17 +37,17 @@ internal sealed class SennaOriginalTether : MonoBehaviour
             return;
         }
         line.enabled = true;
-        var cast = buffer[0];
+        var particle = buffer[0];
         // The line uses world space, so local-space particle positions are converted first.
-        var origin = particles.main.simulationSpace == ParticleSystemSimulationSpace.World ? cast.position : transform.TransformPoint(cast.position);
+        var origin = particles.main.simulationSpace == ParticleSystemSimulationSpace.World ? particle.position : transform.TransformPoint(particle.position);
         // Without a body the tip equals the origin, giving a zero-length line.
         var tip = body ? (soul ? body.corePosition : SennaEffects.TargetPoint(body, body.inputBank.GetAimRay(), 60f)) : origin;
         line.SetPosition(0, origin);
         line.SetPosition(1, tip);
         // Width never drops below 0.02, so a shrinking particle keeps a visible line.
-        line.widthMultiplier = Mathf.Max(.02f, cast.GetCurrentSize3D(particles).x);
-        line.startColor = line.endColor = cast.GetCurrentColor(particles);
-        material.SetFloat("_ManualAge", 1f - cast.remainingLifetime / cast.startLifetime);
+        line.widthMultiplier = Mathf.Max(.02f, particle.GetCurrentSize3D(particles).x);
+        line.startColor = line.endColor = particle.GetCurrentColor(particles);
+        material.SetFloat("_ManualAge", 1f - particle.remainingLifetime / particle.startLifetime);
     }
 
     private void OnDestroy()

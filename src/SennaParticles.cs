@@ -103,13 +103,13 @@ namespace SennaRelicCannon {
                 }
                 // The bounds are seeded from the first corner, not the origin, so the root origin
                 // is not pulled into the box.
-                var cast = new Bounds(points[0], Vector3.zero); foreach (var point in points) cast.Encapsulate(point);
-                var castCenter = cast.center;
-                foreach (Transform child in root.transform) child.localPosition -= castCenter;
+                var missileBounds = new Bounds(points[0], Vector3.zero); foreach (var point in points) missileBounds.Encapsulate(point);
+                var missileCenter = missileBounds.center;
+                foreach (Transform child in root.transform) child.localPosition -= missileCenter;
                 // Scales the whole missile so the larger of its X or Y size becomes 1.8 units. For
                 // example, a 3.6 × 2 box gives scale 0.5. The 0.01 floor prevents division by zero
                 // on a flat box.
-                root.transform.localScale = Vector3.one * (1.8f / Mathf.Max(0.01f, Mathf.Max(cast.size.x, cast.size.y)));
+                root.transform.localScale = Vector3.one * (1.8f / Mathf.Max(0.01f, Mathf.Max(missileBounds.size.x, missileBounds.size.y)));
                 for (int i = 0; i < definition.emitters.Length; i += 1) {
                     var emitter = definition.emitters[i]; if (!emitter.primitive.Contains("Mesh") || !string.IsNullOrEmpty(emitter.animation)) continue;
                     foreach (var arm in root.transform.Find("OriginalW_" + emitter.name).GetComponentsInChildren<MeshRenderer>()) {
@@ -122,8 +122,8 @@ namespace SennaRelicCannon {
                         var particles = piece.GetComponent<ParticleSystem>(); particles.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
                         var material = new Material(arm.sharedMaterial); materials.materials.Add(material);
                         material.SetFloat("_IgnoreVertexColor", 0); material.SetFloat("_ManualAge", -1);
-                        var source = piece.GetComponent<ParticleSystemRenderer>(); source.sharedMaterial = material;
-                        source.mesh = arm.GetComponent<MeshFilter>().sharedMesh; source.alignment = ParticleSystemRenderSpace.Local;
+                        var pieceRenderer = piece.GetComponent<ParticleSystemRenderer>(); pieceRenderer.sharedMaterial = material;
+                        pieceRenderer.mesh = arm.GetComponent<MeshFilter>().sharedMesh; pieceRenderer.alignment = ParticleSystemRenderSpace.Local;
                         // Hierarchy scaling keeps the particle mesh following the missile root's
                         // normalised scale.
                         var main = particles.main; main.loop = true; main.duration = 2; main.scalingMode = ParticleSystemScalingMode.Hierarchy; main.startSizeX = 1; main.startSizeY = 1; main.startSizeZ = 1; main.startRotationX = 0; main.startRotationY = 0; main.startRotationZ = 0;

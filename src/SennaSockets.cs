@@ -68,7 +68,7 @@ namespace SennaRelicCannon
                 childLocator.AddChild(name, anchors[i]);
             }
             float referenceHeight = Height(referenceLocator.FindChild("Head"), referenceLocator.FindChild("FootL"), referenceLocator.FindChild("FootR"));
-            var senna = new Vector3(-0.007f, 0.266f, 0.111f);
+            var faceOffset = new Vector3(-0.007f, 0.266f, 0.111f);
             skinNames = skins.Select(s => s.name).ToArray();
             bindOffsets = new Quaternion[skins.Length * count];
             proportions = new float[skins.Length];
@@ -82,20 +82,20 @@ namespace SennaRelicCannon
                 Quaternion referenceFrame = BodyFrame(referenceLocator.FindChild("UpperArmL"), referenceLocator.FindChild("UpperArmR"), referenceLocator.FindChild("Pelvis"), referenceLocator.FindChild("Head"));
 
                 Transform leftEye = t.First(x => x.name == "L_Eye_Ball"), rightEye = t.First(x => x.name == "R_Eye_Ball");
-                Vector3 eyeCentre = (t.First(x => x.name == "L_Mouth_Crnr").position + t.First(x => x.name == "R_Mouth_Crnr").position) * 0.5f;
-                Vector3 headUp = (leftEye.position + rightEye.position) * 0.5f - eyeCentre;
-                Vector3 headRight = Vector3.Cross(rightEye.position - leftEye.position, headUp);
+                Vector3 mouthCentre = (t.First(x => x.name == "L_Mouth_Crnr").position + t.First(x => x.name == "R_Mouth_Crnr").position) * 0.5f;
+                Vector3 headUp = (leftEye.position + rightEye.position) * 0.5f - mouthCentre;
+                Vector3 faceForward = Vector3.Cross(rightEye.position - leftEye.position, headUp);
                 // The cross product lies along the face normal. This sign check makes it point
                 // from the Head bone towards the eyes, and it becomes the face frame's forward.
-                if (Vector3.Dot(headRight, (leftEye.position + rightEye.position) * 0.5f - t.First(x => x.name == "Head").position) < 0f) headRight = -headRight;
-                Quaternion faceFrame = Quaternion.LookRotation(headRight, headUp);
+                if (Vector3.Dot(faceForward, (leftEye.position + rightEye.position) * 0.5f - t.First(x => x.name == "Head").position) < 0f) faceForward = -faceForward;
+                Quaternion faceFrame = Quaternion.LookRotation(faceForward, headUp);
                 // Head-to-feet height against the reference, clamped to 0.65–1.1. A skin 1.3 tall
                 // against a 1.6 reference gives 0.8125.
                 proportions[skin] = Mathf.Clamp(Height(t.First(x => x.name == "Head"), t.First(x => x.name == "L_Foot"), t.First(x => x.name == "R_Foot")) / referenceHeight, 0.65f, 1.1f);
-                Vector3 jaw = (leftEye.position + rightEye.position) * 0.5f + headRight.normalized * 0.015f - t.First(x => x.name == "Head").position;
+                Vector3 eyeFront = (leftEye.position + rightEye.position) * 0.5f + faceForward.normalized * 0.015f - t.First(x => x.name == "Head").position;
                 // Head socket point as a vector from the Head bone: just ahead of the eyes, less
                 // the fixed offset turned into the face frame and scaled.
-                Vector3 faceSocket = jaw - faceFrame * (senna * proportions[skin]);
+                Vector3 faceSocket = eyeFront - faceFrame * (faceOffset * proportions[skin]);
                 for (int i = 0; i < count; i++)
                 {
                     Transform target = bones[i] == "" ? current.transform : t.First(x => x.name == bones[i]);

@@ -265,8 +265,8 @@ namespace SennaRelicCannon
             // Euler X 90 points the projector straight down.
             transform.SetPositionAndRotation(body.footPosition + Vector3.up * 12f, Quaternion.Euler(90f, 0f, 0f));
             // Cancel the parent's scale so the projector keeps its world size.
-            Vector3 parent = transform.parent ? transform.parent.lossyScale : Vector3.one;
-            transform.localScale = new Vector3(1f / parent.x, 1f / parent.y, 1f / parent.z);
+            Vector3 parentScale = transform.parent ? transform.parent.lossyScale : Vector3.one;
+            transform.localScale = new Vector3(1f / parentScale.x, 1f / parentScale.y, 1f / parentScale.z);
             material.SetVector("_Center", body.corePosition);
             material.SetFloat("_Radius", 12f);
         }

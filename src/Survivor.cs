@@ -57,13 +57,13 @@ namespace SennaRelicCannon
             // Automatic level scaling is off so the level stats set above are used as given.
             cb.baseAttackSpeed = 1f; cb.autoCalculateLevelStats = false; cb.rootMotionInMainState = false;
             var locator = body.GetComponent<ModelLocator>();
-            var cache = locator.modelTransform.gameObject;
+            var commandoModel = locator.modelTransform.gameObject;
             // A copy, so renaming it leaves Commando's shared rule set untouched.
-            var itemDisplays = UnityEngine.Object.Instantiate(cache.GetComponent<CharacterModel>().itemDisplayRuleSet);
+            var itemDisplays = UnityEngine.Object.Instantiate(commandoModel.GetComponent<CharacterModel>().itemDisplayRuleSet);
             itemDisplays.name = "idrsSenna";
             // Taken before the Commando model is destroyed below; SennaSockets.Configure must
             // receive it before that DestroyImmediate call.
-            var childLocator = cache.GetComponent<ChildLocator>();
+            var childLocator = commandoModel.GetComponent<ChildLocator>();
             // Detaches the cloned Commando model and its animator; the new model is assigned as
             // modelTransform once it is built.
             locator.modelTransform = null; locator.forcedAnimatorAtStart = null;
@@ -153,7 +153,7 @@ namespace SennaRelicCannon
             // The initial active state matches skin 0, before the model is activated.
             for (var i = 0; i < skins.Count; ++i) skins[i].SetActive(i == 0);
             model.AddComponent<SennaSockets>().Configure(childLocator, skins.Select(s => s.transform).ToArray());
-            UnityEngine.Object.DestroyImmediate(cache);
+            UnityEngine.Object.DestroyImmediate(commandoModel);
             model.AddComponent<SennaAnimation>();
             model.SetActive(true);
             foreach (var machine in body.GetComponents<EntityStateMachine>()) if (machine.customName == "Body")

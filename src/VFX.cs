@@ -321,9 +321,9 @@ namespace SennaRelicCannon {
             // Ability 0 plays "Q" when piercing and "Attack" otherwise. Abilities 1 to 4 map to Q,
             // W, E and R, and slot 0 of the array is never read.
             if (animator) animator.Play(ability == 0 ? (piercing ? "Q" : "Attack") : new[] { "", "Q", "W", "E", "R" }[ability], duration);
-            var name = SennaEffects.Skin(body);
-            if (ability == 1 || (ability == 0 && piercing)) SennaAudio.Play(name, "Event_SennaQ_OnCast", body.corePosition, false, false);
-            if (ability == 2) SennaAudio.Play(name, "Event_SennaW_OnCast", body.corePosition, false, false);
+            var skin = SennaEffects.Skin(body);
+            if (ability == 1 || (ability == 0 && piercing)) SennaAudio.Play(skin, "Event_SennaQ_OnCast", body.corePosition, false, false);
+            if (ability == 2) SennaAudio.Play(skin, "Event_SennaW_OnCast", body.corePosition, false, false);
         }
     }
 
