@@ -103,9 +103,9 @@ namespace SennaRelicCannon
             if (now < veilUntil && now >= nextVeilPulse)
             {
                 nextVeilPulse = now + 0.2f;
-                // 144 is 12 squared, so the radius is 12 units. Allies() also includes this body.
+                // Allies within the mist radius are veiled. Allies() also includes this body.
                 foreach (CharacterBody ally in Allies())
-                    if ((ally.corePosition - body.corePosition).sqrMagnitude <= 144) { ally.AddTimedBuff(Plugin.Veil, 0.4f); if (!SennaSurvivor.IsSenna(body)) ally.AddTimedBuff(RoR2Content.Buffs.Cloak, 0.4f); }
+                    if ((ally.corePosition - body.corePosition).sqrMagnitude <= Rules.MistRadius * Rules.MistRadius) { ally.AddTimedBuff(Plugin.Veil, 0.4f); if (!SennaSurvivor.IsSenna(body)) ally.AddTimedBuff(RoR2Content.Buffs.Cloak, 0.4f); }
             }
             // Every 5 s, drops marks whose victim is gone or whose timers both expired more than 6
             // s ago.
@@ -143,10 +143,10 @@ namespace SennaRelicCannon
                     SennaEffects.Emit(body, "W", projectileRay.origin, projectileRay.GetPoint(1.5f), 1.5f);
                     break;
                 // A cast during cooldown does nothing and, as ability 3, leaves the veil intact.
-                case 3: if (!MistReady) break; eReady = Time.fixedTime + Rules.Cooldown(12f, stacks);
+                case 3: if (!MistReady) break; eReady = Time.fixedTime + Rules.Cooldown(Rules.SennaECooldown, stacks);
                     // The veil lasts 6 s per unit of power, capped at 15 s.
                     veilUntil = Time.fixedTime + Mathf.Min(15f, 6f * power);
-                    body.AddTimedBuff(Plugin.MistSpeed, 8f); SennaEffects.Emit(body, "E", body.corePosition, body.footPosition + Vector3.up * 0.1f, 12f); break;
+                    body.AddTimedBuff(Plugin.MistSpeed, Rules.MistSpeedDuration); SennaEffects.Emit(body, "E", body.corePosition, body.footPosition + Vector3.up * 0.1f, 12f); break;
                 // Every living ally, at any distance, gets a barrier of 15% of full combined
                 // health times power.
                 case 4: FireBeam(2000f, 8f, 8f * power, false, capturedAim); foreach (CharacterBody ally in Allies()) { ally.healthComponent.AddBarrier(ally.healthComponent.fullCombinedHealth * 0.15f * power); SennaEffects.Emit(body, "Shield", ally.corePosition, ally.corePosition, follow: ally); } break;
@@ -157,7 +157,7 @@ namespace SennaRelicCannon
             if (!NetworkServer.active || !target) return;
             // Detonates 1 s later. The entangle duration is 1.5 s times power, capped at 6 s.
             roots.Add(new Root { Target = target, Position = position, Time = Time.fixedTime + 1f,
-                Duration = Mathf.Min(6f, 1.5f * Rules.Power(Math.Max(1, Plugin.Count(body)))), Radius = 12f,
+                Duration = Mathf.Min(6f, 1.5f * Rules.Power(Math.Max(1, Plugin.Count(body)))), Radius = Rules.WRootRadius,
                 SplashDamage = body.damage * Rules.Power(Math.Max(1, Plugin.Count(body))) });
         }
         internal void GainSoul(Vector3 origin)

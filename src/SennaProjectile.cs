@@ -23,7 +23,7 @@ internal static class SennaProjectile
         // At 55 units per second a fast body could pass through thin colliders, so continuous
         // detection is used. Flight is capped at 2 seconds, which is 110 units.
         body.collisionDetectionMode = CollisionDetectionMode.ContinuousDynamic;
-        Prefab.AddComponent<SphereCollider>().radius = .9f;
+        Prefab.AddComponent<SphereCollider>().radius = Rules.WProjectileRadius;
         var controller = Prefab.AddComponent<ProjectileController>();
         controller.allowPrediction = false;
         controller.procCoefficient = 1f;

@@ -248,7 +248,7 @@ namespace SennaRelicCannon
             projector = gameObject.AddComponent<Projector>();
             projector.orthographic = true;
             // A half-size of 12 covers 24 by 24, matching _Radius.
-            projector.orthographicSize = 12f;
+            projector.orthographicSize = Rules.MistRadius;
             projector.aspectRatio = 1f;
             projector.nearClipPlane = .1f;
             // Reaches from 12 above the feet to 18 below them.
@@ -268,7 +268,7 @@ namespace SennaRelicCannon
             Vector3 parentScale = transform.parent ? transform.parent.lossyScale : Vector3.one;
             transform.localScale = new Vector3(1f / parentScale.x, 1f / parentScale.y, 1f / parentScale.z);
             material.SetVector("_Center", body.corePosition);
-            material.SetFloat("_Radius", 12f);
+            material.SetFloat("_Radius", Rules.MistRadius);
         }
 
         private void OnDestroy() { if (material) Destroy(material); }

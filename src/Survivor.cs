@@ -195,7 +195,7 @@ namespace SennaRelicCannon
             var skills = prefab.GetComponent<SkillLocator>();
             Configure(skills.primary, typeof(SennaAttack), "ATTACK", "Souls.png", 0f, false);
             Configure(skills.secondary, typeof(SennaW), "W", "W.png", 12f, true);
-            Configure(skills.utility, typeof(SennaE), "E", "Veil.png", 12f, true);
+            Configure(skills.utility, typeof(SennaE), "E", "Veil.png", Rules.SennaECooldown, true);
             Configure(skills.special, typeof(SennaR), "R", "R.png", 20f, true);
         }
         static void Configure(GenericSkill skill, System.Type state, string token, string icon, float cooldown, bool keyPress)

@@ -236,7 +236,7 @@ namespace SennaRelicCannon
             if (!SennaSurvivor.IsSenna(body)) return;
             var target = CharacterBody.readOnlyInstancesList.Where(b => b && b != body && b.teamComponent && b.teamComponent.teamIndex == TeamIndex.Monster).OrderBy(b => (b.corePosition - body.corePosition).sqrMagnitude).FirstOrDefault();
             Vector3 center = target ? target.corePosition : body.corePosition + body.inputBank.aimDirection * 5f;
-            SennaEffects.Emit(body, "Root", center, center, 12f, null);
+            SennaEffects.Emit(body, "Root", center, center, Rules.WRootRadius, null);
         }
 
         [ConCommand(commandName = "senna_test_cycle", flags = ConVarFlags.ExecuteOnServer, helpText = "Run actual Senna skills and show a soul in a private test run.")]
