@@ -61,27 +61,27 @@ namespace SennaRelicCannon
                 Vector2.one * 0.5f, 100, 0, SpriteMeshType.FullRect);
         }
 
-        internal static UnityEngine.GameObject OriginalCannon()
+        internal static GameObject OriginalCannon()
         {
             using BinaryReader reader = new(Resource("Original.mesh"));
             // Anything without the expected header value is rejected before any count is trusted.
-            if (reader.ReadUInt32() != 0x31435253) throw new System.IO.InvalidDataException("Original mesh format");
+            if (reader.ReadUInt32() != 0x31435253) throw new InvalidDataException("Original mesh format");
             int vertexCount = reader.ReadInt32(), indexCount = reader.ReadInt32();
             // Bounds cap the array allocations when the file is corrupt.
             if (vertexCount <= 0 || vertexCount > 100000 || indexCount <= 0 || indexCount > 300000)
-                throw new System.IO.InvalidDataException("Mesh counts");
-            UnityEngine.Vector3[] vertices = new UnityEngine.Vector3[vertexCount];
-            UnityEngine.Vector3[] normals = new UnityEngine.Vector3[vertexCount];
-            UnityEngine.Vector2[] uvs = new UnityEngine.Vector2[vertexCount];
+                throw new InvalidDataException("Mesh counts");
+            Vector3[] vertices = new Vector3[vertexCount];
+            Vector3[] normals = new Vector3[vertexCount];
+            Vector2[] uvs = new Vector2[vertexCount];
             for (int i = 0; i < vertexCount; i++)
             {
                 // Each vertex record is eight floats: position, normal, then UV.
                 float sourceX = reader.ReadSingle(), sourceY = reader.ReadSingle(), sourceZ = reader.ReadSingle();
-                vertices[i] = new UnityEngine.Vector3(GunGeometry.X(sourceX), GunGeometry.Y(sourceY), GunGeometry.Z(sourceZ));
+                vertices[i] = new Vector3(GunGeometry.X(sourceX), GunGeometry.Y(sourceY), GunGeometry.Z(sourceZ));
                 // Normal X is negated to match the mirrored positions.
-                normals[i] = new UnityEngine.Vector3(-reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                normals[i] = new Vector3(-reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
                 // V is flipped because Unity's UV origin is the bottom-left corner.
-                uvs[i] = new UnityEngine.Vector2(reader.ReadSingle(), 1 - reader.ReadSingle());
+                uvs[i] = new Vector2(reader.ReadSingle(), 1 - reader.ReadSingle());
             }
             int[] triangles = new int[indexCount];
             for (int i = 0; i < indexCount; i++) triangles[i] = reader.ReadInt32();
@@ -94,7 +94,7 @@ namespace SennaRelicCannon
             }
             // UInt32 indices are needed because the vertex cap of 100000 exceeds the 65535 a
             // 16-bit index can reach.
-            UnityEngine.Mesh mesh = new() { name = "Senna_Base_OriginalGun", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+            Mesh mesh = new() { name = "Senna_Base_OriginalGun", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
             mesh.vertices = vertices;
             mesh.normals = normals;
             mesh.uv = uvs;
@@ -103,18 +103,18 @@ namespace SennaRelicCannon
             mesh.triangles = triangles;
             mesh.RecalculateBounds();
 
-            UnityEngine.Shader shader = UnityEngine.Shader.Find("Hopoo Games/Deferred/Standard");
+            Shader shader = Shader.Find("Hopoo Games/Deferred/Standard");
             if (!shader) throw new System.InvalidOperationException("No texture shader available");
-            UnityEngine.Material material = new(shader)
+            Material material = new(shader)
             {
                 name = "Senna_Base_OriginalGun_Texture",
                 mainTexture = Texture("Original.png")
             };
             // Each property is set only if the shader has it; emission reuses the main texture at
             // 0.35 so the model glows faintly in its own colors.
-            if (material.HasProperty("_Color")) material.SetColor("_Color", UnityEngine.Color.white);
+            if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
             if (material.HasProperty("_EmTex")) material.SetTexture("_EmTex", material.mainTexture);
-            if (material.HasProperty("_EmColor")) material.SetColor("_EmColor", UnityEngine.Color.white);
+            if (material.HasProperty("_EmColor")) material.SetColor("_EmColor", Color.white);
             if (material.HasProperty("_EmPower")) material.SetFloat("_EmPower", 0.35f);
             GameObject root = new("Senna_Base_OriginalRelicCannon");
             root.transform.SetParent(Storage, false);
@@ -127,7 +127,7 @@ namespace SennaRelicCannon
             // Shadows are off and the renderer hides on its owner's death.
             display.rendererInfos = new[] { new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = material, defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off, hideOnDeath = true } };
             // An empty array rather than null for the display's death list.
-            display.hideOnDeathObjects = new UnityEngine.GameObject[0];
+            display.hideOnDeathObjects = new GameObject[0];
             return root;
         }
 
@@ -135,7 +135,7 @@ namespace SennaRelicCannon
         internal static GameObject Pickup(GameObject original)
         {
             // Instantiated under Storage, so the copy starts inactive like the original.
-            GameObject pickup = UnityEngine.Object.Instantiate(original, Storage);
+            GameObject pickup = Object.Instantiate(original, Storage);
             pickup.name = "SennaRelicCannon_Pickup";
             // Child 0 is the mesh object OriginalCannon creates.
             Transform model = pickup.transform.GetChild(0);

@@ -17,7 +17,7 @@ namespace SennaRelicCannon
             return master && master.bodyPrefab && SennaSurvivor.IsSenna(master.bodyPrefab.GetComponent<CharacterBody>());
         }
 
-        internal static bool Protects(Inventory inventory, RoR2.ItemIndex item)
+        internal static bool Protects(Inventory inventory, ItemIndex item)
         {
             // Nothing is protected until the item is registered.
             return Plugin.Item && Rules.ProtectCannon(IsSennaInventory(inventory), (int)item, (int)Plugin.Item.itemIndex);
@@ -68,10 +68,10 @@ namespace SennaRelicCannon
     {
         private static System.Reflection.MethodBase TargetMethod() =>
             AccessTools.DeclaredMethod(AccessTools.Inner(typeof(ItemStealController), "StolenInventoryInfo"), "StealItem",
-                new[] { typeof(RoR2.ItemIndex), typeof(int), typeof(bool?) });
+                new[] { typeof(ItemIndex), typeof(int), typeof(bool?) });
 
         [HarmonyPrefix]
-        private static bool Prefix(Inventory ___victimInventory, RoR2.ItemIndex itemIndex, ref int __result)
+        private static bool Prefix(Inventory ___victimInventory, ItemIndex itemIndex, ref int __result)
         {
             // The victim inventory is read from the StolenInventoryInfo instance's field.
             if (!CannonProtection.Protects(___victimInventory, itemIndex)) return true;
@@ -82,11 +82,11 @@ namespace SennaRelicCannon
     }
 
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.GiveItemPermanent),
-        new[] { typeof(RoR2.ItemIndex), typeof(int) })]
+        new[] { typeof(ItemIndex), typeof(int) })]
     internal static class CannonRemovalProtection
     {
         [HarmonyPrefix]
-        private static bool Prefix(Inventory __instance, RoR2.ItemIndex itemIndex, int countToAdd)
+        private static bool Prefix(Inventory __instance, ItemIndex itemIndex, int countToAdd)
         {
             // Only negative counts, which remove items, are blocked; additions always pass.
             return countToAdd >= 0 || !CannonProtection.Protects(__instance, itemIndex);

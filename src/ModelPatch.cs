@@ -71,14 +71,14 @@ sealed class WeaponVisual : MonoBehaviour
         if (!hand) hand = GetComponentsInChildren<Transform>(true).FirstOrDefault(t => new[] { "hand.r", "hand_r", "r_hand", "r_hand_01", "righthand" }.Contains(t.name.ToLowerInvariant()));
         // Fallback order: named socket, right-hand bone by name, Chest, then this transform.
         if (!hand) hand = locator ? locator.FindChild("Chest") : null; if (!hand) hand = transform;
-        Transform referenceHand = hand, referenceMuzzle = null, referenceRoot = ((Component)body).transform;
+        Transform referenceHand = hand, referenceMuzzle = null, referenceRoot = body.transform;
         // The body prefab's model gives a reference pose for aiming the cannon.
         var prefab = BodyCatalog.GetBodyPrefab(body.bodyIndex);
         var vanillaLocator = prefab ? prefab.GetComponent<ModelLocator>() : null;
         if (vanillaLocator && vanillaLocator.modelTransform)
         {
-            var vanillaChildren = ((Component)vanillaLocator.modelTransform).GetComponent<ChildLocator>();
-            var vanillaHand = vanillaChildren && socketName != null ? vanillaChildren.FindChild(socketName) : ((Component)vanillaLocator.modelTransform).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == hand.name);
+            var vanillaChildren = vanillaLocator.modelTransform.GetComponent<ChildLocator>();
+            var vanillaHand = vanillaChildren && socketName != null ? vanillaChildren.FindChild(socketName) : vanillaLocator.modelTransform.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == hand.name);
             if (vanillaHand)
             {
                 referenceHand = vanillaHand; referenceRoot = prefab.transform;
@@ -88,7 +88,7 @@ sealed class WeaponVisual : MonoBehaviour
                     var t = vanillaChildren ? vanillaChildren.FindChild(n) : null;
                     if (t && !muzzles.Contains(t)) muzzles.Add(t);
                 }
-                muzzles.AddRange(((Component)vanillaLocator.modelTransform).GetComponentsInChildren<Transform>(true).Where(t => t.name.ToLowerInvariant().StartsWith("muzzle") && !t.name.ToLowerInvariant().Contains("left") && !muzzles.Contains(t)));
+                muzzles.AddRange(vanillaLocator.modelTransform.GetComponentsInChildren<Transform>(true).Where(t => t.name.ToLowerInvariant().StartsWith("muzzle") && !t.name.ToLowerInvariant().Contains("left") && !muzzles.Contains(t)));
                 // A muzzle under the reference hand wins; otherwise the first one found.
                 referenceMuzzle = muzzles.FirstOrDefault(t => t.IsChildOf(referenceHand)) ?? muzzles.FirstOrDefault();
             }

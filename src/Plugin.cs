@@ -90,7 +90,7 @@ namespace SennaRelicCannon
             // Each living holder on another team within 60 units (3600 = 60²) gains a soul. Bosses
             // and elites always give one; other kills roll 30% separately per holder.
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
-                if (body && body.healthComponent && body.healthComponent.alive && Count(body) > 0 && body.teamComponent.teamIndex != report.victimTeamIndex && ! (Vector3.SqrMagnitude(body.corePosition - report.victimBody.corePosition) > 3600) && (report.victimIsBoss || report.victimIsElite || UnityEngine.Random.value < 0.3f)) body.GetComponent<SennaController>()?.GainSoul(report.victimBody.corePosition);
+                if (body && body.healthComponent && body.healthComponent.alive && Count(body) > 0 && body.teamComponent.teamIndex != report.victimTeamIndex && Vector3.SqrMagnitude(body.corePosition - report.victimBody.corePosition) <= 3600 && (report.victimIsBoss || report.victimIsElite || UnityEngine.Random.value < 0.3f)) body.GetComponent<SennaController>()?.GainSoul(report.victimBody.corePosition);
         }
         /// <summary>
         /// Unsubscribes the same static handlers so that a destroyed plugin stops receiving events.

@@ -13,12 +13,12 @@ namespace SennaRelicCannon;
 /// Drives the model's Animator from the body's state each frame, plays the timed particle and sound
 /// events of the current state, and holds attack poses for the time given to Play.
 /// </summary>
-internal sealed class SennaAnimation(): MonoBehaviour
+internal sealed class SennaAnimation : MonoBehaviour
 {
     CharacterBody body;
     Animator animator;
 
-    internal UnityEngine.Transform Muzzle => muzzle;
+    internal Transform Muzzle => muzzle;
 
     void StopLobbySounds() { foreach (var e in lobbySounds) e.Dispose(); lobbySounds.Clear(); }
     void OnDisable() { StopLobbySounds(); grounding.Restore(); }

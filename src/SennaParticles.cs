@@ -87,7 +87,7 @@ namespace SennaRelicCannon {
             var motion = root.AddComponent<SennaMissileMotion>();
             // Single throws unless exactly one emitter name matches, so emitter names must be
             // unique within this system. Only children holding an Animator become parts.
-            motion.parts = skin != "Base" ? System.Array.Empty<SennaMissileMotion.Part>() : root.transform.Cast<Transform>().Where(t => t.GetComponentInChildren<Animator>()).Select(t => new SennaMissileMotion.Part { definition = definition.emitters.Single(e => "OriginalW_" + e.name == t.name), renderers = t.GetComponentsInChildren<Renderer>(), animator = t.GetComponentInChildren<Animator>(), root = t, baseScale = t.localScale }).ToArray();
+            motion.parts = skin != "Base" ? Array.Empty<SennaMissileMotion.Part>() : root.transform.Cast<Transform>().Where(t => t.GetComponentInChildren<Animator>()).Select(t => new SennaMissileMotion.Part { definition = definition.emitters.Single(e => "OriginalW_" + e.name == t.name), renderers = t.GetComponentsInChildren<Renderer>(), animator = t.GetComponentInChildren<Animator>(), root = t, baseScale = t.localScale }).ToArray();
             motion.prewarm = skin == "Base" ? 0.4f : 0;
             motion.rotatingRig = skin == "TrueDamage" ? root.transform.Find("OriginalW_Basic5") : null;
             // Base skin requires exactly four skinned arms, checked before any recentering.
@@ -175,7 +175,7 @@ namespace SennaRelicCannon {
         /// </summary>
         static void AddMissileTrail(Transform parent, string skin, string key, string emitter, float width, SennaSpatialMaterials owned) {
             var trail = new GameObject("Original_" + emitter).AddComponent<TrailRenderer>(); trail.transform.SetParent(parent, false);
-            var index = System.Array.FindIndex(definitions[skin + "/" + key].emitters, e => e.name == emitter);
+            var index = Array.FindIndex(definitions[skin + "/" + key].emitters, e => e.name == emitter);
             var prefab = bundle.LoadAsset<GameObject>("Assets/SennaParticles/Systems/" + skin + "_" + key + ".prefab");
             var material = new Material(prefab.transform.Find("Emitter_" + index).GetComponent<ParticleSystemRenderer>().sharedMaterial);
             material.SetFloat("_IgnoreVertexColor", 1); material.SetFloat("_ManualAge", 0.5f);
@@ -239,7 +239,7 @@ namespace SennaRelicCannon {
             var data = JsonUtility.FromJson<ParticleLibraryData>(json.text);
             foreach (var system in data.systems) definitions[system.skin + "/" + system.key] = system;
             // Motions are optional in the JSON.
-            foreach (var motion in data.motions ?? System.Array.Empty<OriginalMotion>()) motions[motion.skin + "/" + motion.state] = motion;
+            foreach (var motion in data.motions ?? Array.Empty<OriginalMotion>()) motions[motion.skin + "/" + motion.state] = motion;
             // Takes Unity's built-in quad mesh. The mesh outlives the temporary primitive that is
             // destroyed here.
             var probe = GameObject.CreatePrimitive(PrimitiveType.Quad); quad = probe.GetComponent<MeshFilter>().sharedMesh; Object.DestroyImmediate(probe);
@@ -302,7 +302,7 @@ namespace SennaRelicCannon {
             // For TrueDamage, every stage except R and Soul, plus these stages for every skin,
             // spawns nothing and returns 0.
             if (skin == "TrueDamage" || stage == "SoulCollect" || stage == "W" || stage == "WHit" || stage == "Root" || stage == "Mist" || stage == "EEnd" || stage == "Charge" || stage == "R") return 0;
-            string[] keys = stage switch { "AttackHit" => new[] { "Senna_BA_Hit" }, "Q" => new[] { "Senna_Q_AOE" }, "QHit" => new[] { "Senna_Q_hitFlash" }, "QHeal" => new[] { "Senna_Q_hitFlash_heal" }, "W" => new[] { "Senna_W_Mis" }, "WHit" => new[] { "Senna_W_hit", "Senna_W_hit_impact", "Senna_W_AoE" }, "Root" => new[] { "Senna_W_Root", "Senna_W_AoE" }, "Mist" => new[] { "Senna_E_mistArea", "Senna_E_ShadowPerson", "Senna_E_Ally_mistBuffed", "Senna_E_Senna_smokeTrail" }, "EEnd" => new[] { "Senna_E_mistArea_outro", "Senna_E_Ally_mistBuff_Pop" }, "Charge" => new[] { "Senna_R_areaWarning" }, "R" => new[] { "Senna_R_centerBeam" }, "RHit" => new[] { "Senna_R_Tar" }, "Shield" => new[] { "Senna_R_Shield", "Senna_R_Hit_ally" }, "Soul" => new[] { "Senna_P_Soul_Spawn", "Senna_P_Soul_Land", "Senna_P_soul_ready", "Senna_P_soul" }, "SoulCollect" => new[] { "Senna_P_soulSteal", "Senna_P_Soul_Death" }, _ => System.Array.Empty<string>(), };
+            string[] keys = stage switch { "AttackHit" => new[] { "Senna_BA_Hit" }, "Q" => new[] { "Senna_Q_AOE" }, "QHit" => new[] { "Senna_Q_hitFlash" }, "QHeal" => new[] { "Senna_Q_hitFlash_heal" }, "W" => new[] { "Senna_W_Mis" }, "WHit" => new[] { "Senna_W_hit", "Senna_W_hit_impact", "Senna_W_AoE" }, "Root" => new[] { "Senna_W_Root", "Senna_W_AoE" }, "Mist" => new[] { "Senna_E_mistArea", "Senna_E_ShadowPerson", "Senna_E_Ally_mistBuffed", "Senna_E_Senna_smokeTrail" }, "EEnd" => new[] { "Senna_E_mistArea_outro", "Senna_E_Ally_mistBuff_Pop" }, "Charge" => new[] { "Senna_R_areaWarning" }, "R" => new[] { "Senna_R_centerBeam" }, "RHit" => new[] { "Senna_R_Tar" }, "Shield" => new[] { "Senna_R_Shield", "Senna_R_Hit_ally" }, "Soul" => new[] { "Senna_P_Soul_Spawn", "Senna_P_Soul_Land", "Senna_P_soul_ready", "Senna_P_soul" }, "SoulCollect" => new[] { "Senna_P_soulSteal", "Senna_P_Soul_Death" }, _ => Array.Empty<string>(), };
             // Returns the longest lifetime among the stage's systems. Mist systems loop, and
             // unknown stages spawn nothing and return 0.
             float result = 0; foreach (var key in keys) result = Mathf.Max(result, Spawn(skin, key, body, parent, start, direction, stage == "Mist")); return result;

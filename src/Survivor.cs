@@ -198,7 +198,7 @@ namespace SennaRelicCannon
             Configure(skills.utility, typeof(SennaE), "E", "Veil.png", Rules.SennaECooldown, true);
             Configure(skills.special, typeof(SennaR), "R", "R.png", 20f, true);
         }
-        static void Configure(GenericSkill skill, System.Type state, string token, string icon, float cooldown, bool keyPress)
+        static void Configure(GenericSkill skill, Type state, string token, string icon, float cooldown, bool keyPress)
         {
             var def = ScriptableObject.CreateInstance<SkillDef>();
             def.skillName = "Senna" + token; def.skillNameToken = "SENNA_SKILL_" + token; def.skillDescriptionToken = "SENNA_SKILL_" + token + "_DESC";
@@ -306,7 +306,7 @@ namespace SennaRelicCannon
             }
             // The top-left corner of the soul icon, converted into the list's local space; without
             // that icon, the list's own top-left corner is used.
-            var point = soulIcon ? (Vector3)list.InverseTransformPoint(soulIcon.rectTransform.TransformPoint(new Vector3(soulIcon.rectTransform.rect.xMin, soulIcon.rectTransform.rect.yMax))) : new Vector3(list.rect.xMin, list.rect.yMax);
+            var point = soulIcon ? list.InverseTransformPoint(soulIcon.rectTransform.TransformPoint(new Vector3(soulIcon.rectTransform.rect.xMin, soulIcon.rectTransform.rect.yMax))) : new Vector3(list.rect.xMin, list.rect.yMax);
             labelRect.anchoredPosition = new Vector2(point.x, point.y + 8f);
             // Follows the game's language font when the language changes.
             if (RoR2.UI.HGTextMeshProUGUI.defaultLanguageFont && label.font != RoR2.UI.HGTextMeshProUGUI.defaultLanguageFont)
