@@ -104,7 +104,7 @@ namespace SennaRelicCannon
                 // For example, an SFX at volume_sfx 50 gets 0.45 × 0.5 = 0.225.
                 voice.gain = Rules.AudioGain(music) * Setting(music ? "volume_music" : "volume_sfx");
                 voices.Add(voice); RefreshVolume();
-                PanningSampleProvider spatial = new PanningSampleProvider(voice); Camera camera = Camera.main; float distance = 1f;
+                PanningSampleProvider spatial = new PanningSampleProvider(voice); Camera camera = Camera.main; float attenuation = 1f;
                 if (camera)
                 {
                     Vector3 local = camera.transform.InverseTransformPoint(origin);
@@ -112,9 +112,9 @@ namespace SennaRelicCannon
                     // source 4 units right and 5 away gives 0.5.
                     spatial.Pan = Mathf.Clamp(local.x / Mathf.Max(8f, local.magnitude), -.8f, .8f);
                     // Attenuation is 0.5 at 25 units and 0.2 at 50.
-                    distance = 1f / (1f + local.sqrMagnitude / (25f * 25f));
+                    attenuation = 1f / (1f + local.sqrMagnitude / (25f * 25f));
                 }
-                mixer.AddMixerInput(new VolumeSampleProvider(spatial) { Volume = distance });
+                mixer.AddMixerInput(new VolumeSampleProvider(spatial) { Volume = attenuation });
                 return voice;
             }
             catch (Exception ex) { Plugin.Log.LogError("Senna original SFX failed: " + ex); }
@@ -130,10 +130,10 @@ namespace SennaRelicCannon
         }
         private static float Setting(string name)
         {
-            RoR2.ConVar.BaseConVar value = RoR2.Console.instance ? RoR2.Console.instance.FindConVar(name) : null; float parsed;
+            RoR2.ConVar.BaseConVar value = RoR2.Console.instance ? RoR2.Console.instance.FindConVar(name) : null;
             // Console values are percentages, so 100 gives 1. A missing or unparsable value gives
             // full volume.
-            return value != null && float.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out parsed) ? Mathf.Clamp01(parsed / 100f) : 1f;
+            return value != null && float.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float parsed) ? Mathf.Clamp01(parsed / 100f) : 1f;
         }
         internal static void Dispose()
         {

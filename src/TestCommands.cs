@@ -57,10 +57,10 @@ namespace SennaRelicCannon
             yield return new WaitForEndOfFrame();
             var model = body.modelLocator.modelTransform;
             var locator = model.GetComponent<ChildLocator>();
-            var display = model.GetComponent<CharacterModel>();
+            var characterModel = model.GetComponent<CharacterModel>();
             var itemLocatorField = typeof(CharacterModel).GetField("childLocator", BindingFlags.Instance | BindingFlags.NonPublic);
-            var itemLocator = itemLocatorField.GetValue(display) as ChildLocator;
-            Debug.Log($"SENNA_FIT skin={body.skinIndex} grounded={body.characterMotor.isGrounded} sockets={locator?.Count} rules={display.itemDisplayRuleSet?.name} cachedLocator={itemLocator == locator}");
+            var itemLocator = itemLocatorField.GetValue(characterModel) as ChildLocator;
+            Debug.Log($"SENNA_FIT skin={body.skinIndex} grounded={body.characterMotor.isGrounded} sockets={locator?.Count} rules={characterModel.itemDisplayRuleSet?.name} cachedLocator={itemLocator == locator}");
             Debug.Log("SENNA_MOTION " + model.GetComponent<SennaAnimation>().MotionStatus);
             foreach (var name in new[] { "Pelvis", "Stomach", "Head", "Chest" })
             {
@@ -70,8 +70,8 @@ namespace SennaRelicCannon
             foreach (var foot in model.GetComponentsInChildren<Transform>())
             {
                 if (foot.name != "L_Foot" && foot.name != "R_Foot") continue;
-                var ground = foot.position + Vector3.up;
-                if (Physics.Raycast(ground, Vector3.down, out var hit, 2.0f, LayerIndex.world.mask))
+                var above = foot.position + Vector3.up;
+                if (Physics.Raycast(above, Vector3.down, out var hit, 2.0f, LayerIndex.world.mask))
                     Debug.Log($"SENNA_FOOT {foot.name} clearance={(foot.position.y - hit.point.y):F3}");
             }
             foreach (var item in model.GetComponentsInChildren<ItemDisplay>())
